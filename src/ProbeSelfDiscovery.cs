@@ -1,0 +1,1371 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Management;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Text.RegularExpressions;
+using com.branovik.agent.framework;
+using com.branovik.agent.framework.util;
+using com.branovik.agent.framework.AssetDiscovery;
+using com.branovik.agent.framework.serverproxy;
+
+namespace com.branovik.agent.ncentralassettag
+{
+	// Summary:
+	//     Although labeled as a "Probe", this class uses direct WMI query to do the self-discovery.
+	public class ProbeSelfDiscovery
+	{
+		private enum WMI_QUERIES
+		{
+			WQL_Win32_NetworkAdapter,
+			WQL_Win32_NetworkAdapterConfiguration,
+			WQL_Win32_ComputerSystem,
+			WQL_Win32_OperatingSystem_FULL,
+			WQL_Win32_OperatingSystem,
+			WQL_Win32_ComputerSystemProduct,
+			WQL_Win32_DiskDrive,
+			WQL_Win32_CDROMDrive,
+			WQL_Win32_LogicalDisk,
+			WQL_Win32_VideoController,
+			WQL_Win32_Processor,
+			WQL_Win32_Battery,
+			WQL_Win32_PortableBattery,
+			WQL_Win32_SystemEnclosure,
+			WQL_Win32_PhysicalMemory,
+			WQL_Win32_PhysicalMemoryArray,
+			WQL_END
+		}
+
+        private WMI m_WMI;
+		private AgentLog Logger;
+
+		public ProbeSelfDiscovery(AgentLog cLogger)
+		{
+			Logger = cLogger;
+			m_WMI = new WMI("127.0.0.1", null, null, null);
+		}
+
+		/// <summary>
+		/// Gives the query that follows queryEnum in the fixed scan order. It returns WQL_END only
+		/// when both OS queries failed or after the last query. The full OS query falls back to the
+		/// reduced one; every other failure moves on to the same next query as a success.
+		/// </summary>
+		private WMI_QUERIES GetNextQueryByName(WMI_QUERIES queryEnum, bool queryOK)
+		{
+			switch (queryEnum)
+			{
+			case WMI_QUERIES.WQL_Win32_NetworkAdapter:
+				return queryOK ? WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration : WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration;
+			case WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration:
+				return queryOK ? WMI_QUERIES.WQL_Win32_ComputerSystem : WMI_QUERIES.WQL_Win32_ComputerSystem;
+			case WMI_QUERIES.WQL_Win32_ComputerSystem:
+				return WMI_QUERIES.WQL_Win32_OperatingSystem_FULL;
+			case WMI_QUERIES.WQL_Win32_OperatingSystem_FULL:
+				// If the full OS query fails, the reduced query is tried next. If it succeeds, the
+				// scan jumps straight to ComputerSystemProduct so the reduced query never runs.
+				return queryOK ? WMI_QUERIES.WQL_Win32_ComputerSystemProduct : WMI_QUERIES.WQL_Win32_OperatingSystem;
+			case WMI_QUERIES.WQL_Win32_OperatingSystem:
+				// When both OS queries fail, the scan stops here, so no hardware queries run after
+				// this point.
+				return queryOK ? WMI_QUERIES.WQL_Win32_ComputerSystemProduct : WMI_QUERIES.WQL_END;
+			case WMI_QUERIES.WQL_Win32_ComputerSystemProduct:
+				return WMI_QUERIES.WQL_Win32_DiskDrive;
+			case WMI_QUERIES.WQL_Win32_DiskDrive:
+				return WMI_QUERIES.WQL_Win32_CDROMDrive;
+			case WMI_QUERIES.WQL_Win32_CDROMDrive:
+				return WMI_QUERIES.WQL_Win32_LogicalDisk;
+			case WMI_QUERIES.WQL_Win32_LogicalDisk:
+				return WMI_QUERIES.WQL_Win32_VideoController;
+			case WMI_QUERIES.WQL_Win32_VideoController:
+				return WMI_QUERIES.WQL_Win32_Processor;
+			case WMI_QUERIES.WQL_Win32_Processor:
+				return WMI_QUERIES.WQL_Win32_Battery;
+			case WMI_QUERIES.WQL_Win32_Battery:
+				return WMI_QUERIES.WQL_Win32_PortableBattery;
+			case WMI_QUERIES.WQL_Win32_PortableBattery:
+				return WMI_QUERIES.WQL_Win32_SystemEnclosure;
+			case WMI_QUERIES.WQL_Win32_SystemEnclosure:
+				return WMI_QUERIES.WQL_Win32_PhysicalMemory;
+			case WMI_QUERIES.WQL_Win32_PhysicalMemory:
+				return WMI_QUERIES.WQL_Win32_PhysicalMemoryArray;
+			case WMI_QUERIES.WQL_Win32_PhysicalMemoryArray:
+				return WMI_QUERIES.WQL_END;
+			default:
+				return WMI_QUERIES.WQL_END;
+			}
+		}
+
+		/// <summary>
+		/// Builds the WQL select for queryEnum. It returns false with a null query only for WQL_END
+		/// or unknown values. nameSpace is returned, but ExecQuery runs against the WMI scope set
+		/// up in the constructor.
+		/// </summary>
+		private bool GetQuery(WMI_QUERIES queryEnum, out string nameSpace, out SelectQuery query)
+		{
+			query = null;
+			nameSpace = null;
+			string queryClass = null;
+			string queryWhere = null;
+			string[] queryProperties = null;
+			bool flag = true;
+			switch (queryEnum)
+			{
+			case WMI_QUERIES.WQL_Win32_NetworkAdapter:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_NetworkAdapter";
+				queryProperties = new string[5] { "Description", "MACAddress", "DeviceID", "Manufacturer", "PNPDeviceID" };
+				break;
+			case WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_NetworkAdapterConfiguration";
+				queryProperties = new string[3] { "Description", "MACAddress", "IPAddress" };
+				break;
+			case WMI_QUERIES.WQL_Win32_ComputerSystem:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_ComputerSystem";
+				queryProperties = new string[6] { "Name", "Domain", "Manufacturer", "Model", "SystemType", "TotalPhysicalMemory" };
+				break;
+			case WMI_QUERIES.WQL_Win32_ComputerSystemProduct:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_ComputerSystemProduct";
+				queryProperties = new string[2] { "IdentifyingNumber", "UUID" };
+				break;
+			case WMI_QUERIES.WQL_Win32_DiskDrive:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_DiskDrive";
+				queryProperties = new string[4] { "DeviceID", "Capabilities", "Size", "MediaType" };
+				break;
+			case WMI_QUERIES.WQL_Win32_CDROMDrive:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_CDROMDrive";
+				queryProperties = new string[4] { "DeviceID", "Capabilities", "Size", "MediaType" };
+				break;
+			case WMI_QUERIES.WQL_Win32_LogicalDisk:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_LogicalDisk";
+				queryProperties = new string[4] { "DeviceID", "ProviderName", "DriveType", "Size" };
+				break;
+			case WMI_QUERIES.WQL_Win32_VideoController:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_VideoController";
+				queryProperties = new string[4] { "DeviceID", "Name", "Description", "AdapterRAM" };
+				break;
+			case WMI_QUERIES.WQL_Win32_Processor:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_Processor";
+				queryProperties = new string[8] { "DeviceID", "Name", "Description", "ProcessorType", "ProcessorId", "MaxClockSpeed", "Architecture", "SocketDesignation" };
+				break;
+			case WMI_QUERIES.WQL_Win32_OperatingSystem_FULL:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_OperatingSystem";
+				queryProperties = new string[15]
+				{
+					"OSType", "Caption", "Version", "SerialNumber", "ServicePackMajorVersion", "ServicePackMinorVersion", "CSDVersion", "LastBootUpTime", "InstallDate", "LocalDateTime",
+					"OSArchitecture", "OperatingSystemSKU", "OSProductSuite", "OtherTypeDescription", "SuiteMask"
+				};
+				break;
+			case WMI_QUERIES.WQL_Win32_OperatingSystem:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_OperatingSystem";
+				queryProperties = new string[12]
+				{
+					"OSType", "Caption", "Version", "SerialNumber", "ServicePackMajorVersion", "ServicePackMinorVersion", "CSDVersion", "LastBootUpTime", "InstallDate", "LocalDateTime",
+					"OSProductSuite", "OtherTypeDescription"
+				};
+				break;
+			case WMI_QUERIES.WQL_Win32_Battery:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_Battery";
+				queryProperties = new string[6] { "DeviceID", "Name", "Description", "Chemistry", "DesignVoltage", "DesignCapacity" };
+				break;
+			case WMI_QUERIES.WQL_Win32_PortableBattery:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_PortableBattery";
+				queryProperties = new string[9] { "DeviceID", "Name", "Description", "Chemistry", "DesignVoltage", "DesignCapacity", "Location", "Manufacturer", "ManufactureDate" };
+				break;
+			case WMI_QUERIES.WQL_Win32_SystemEnclosure:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_SystemEnclosure";
+				queryProperties = new string[2] { "ChassisTypes", "SerialNumber" };
+				break;
+			case WMI_QUERIES.WQL_Win32_PhysicalMemory:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_PhysicalMemory";
+				queryProperties = new string[1] { "Capacity" };
+				// Leaves out the SYSTEM ROM entry so that it does not count toward memory totals
+				// or slots.
+				queryWhere = "DeviceLocator != 'SYSTEM ROM'";
+				break;
+			case WMI_QUERIES.WQL_Win32_PhysicalMemoryArray:
+				nameSpace = "root\\cimv2";
+				queryClass = "Win32_PhysicalMemoryArray";
+				queryProperties = new string[1] { "MemoryDevices" };
+				break;
+			default:
+				flag = false;
+				break;
+			}
+			if (flag)
+			{
+				query = new SelectQuery(queryClass, queryWhere, queryProperties);
+			}
+			return flag;
+		}
+
+		/// <summary>
+		/// Turns a WMI property into a string, joining arrays with ", ". For example, ChassisTypes
+		/// {3} gives "3". If the cast fails, it falls back to the array's ToString. Scalar values
+		/// are trimmed; array elements are not.
+		/// </summary>
+		private string GetPropertyValueString(PropertyData property)
+		{
+			string text = "";
+			if (property.IsArray)
+			{
+				try
+				{
+					switch (property.Type)
+					{
+					case CimType.String:
+					{
+						string[] array4 = (string[])property.Value;
+						text = string.Join(", ", array4);
+						break;
+					}
+					case CimType.UInt16:
+					{
+						ushort[] array3 = (ushort[])property.Value;
+						text = string.Join(", ", array3);
+						break;
+					}
+					default:
+					{
+						object[] array2 = (object[])property.Value;
+						text = string.Join(", ", array2);
+						break;
+					}
+					}
+				}
+				catch (Exception)
+				{
+					text = property.Value.ToString();
+				}
+			}
+			else
+			{
+				text = property.Value.ToString().Trim();
+			}
+			return text;
+		}
+
+
+		private ManagementObjectCollection ExecuteWQL(string wqlQuery)
+		{
+			ObjectQuery query = new ObjectQuery(wqlQuery);
+			ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(m_WMI.Scope, query);
+			EnumerationOptions options = new EnumerationOptions();
+			// ReturnImmediately makes the results enumerate lazily. Errors can then surface while
+			// the foreach in ExecQuery runs, and that try catches them.
+			options.ReturnImmediately = true;
+			managementObjectSearcher.Options = options;
+			return managementObjectSearcher.Get();
+		}
+
+
+		/// <summary>
+		/// Returns one dictionary per WMI object, keyed by property name. A null value is stored as
+		/// null and other values are stripped down to printable ASCII. It returns false on any
+		/// exception, and a partial queryResult may be left behind.
+		/// </summary>
+		private bool ExecQuery(string nameSpace, SelectQuery query, out ArrayList queryResult)
+		{
+			Logger.DebugFormat("ExecQuery start");
+			queryResult = new ArrayList();
+			Logger.DebugFormat("query: " + query.QueryString);
+			try
+			{
+				ManagementObjectCollection managementObjectCollection = ExecuteWQL(query.QueryString);
+				foreach (ManagementObject item in managementObjectCollection)
+				{
+					Dictionary<string, string> dictionary = new Dictionary<string, string>();
+					PropertyDataCollection properties = item.Properties;
+					foreach (PropertyData item2 in properties)
+					{
+						if (item2.Value != null)
+						{
+							string propertyValueString = GetPropertyValueString(item2);
+							dictionary.Add(item2.Name, FilterAscii(propertyValueString));
+						}
+						else
+						{
+							dictionary.Add(item2.Name, null);
+						}
+					}
+					Logger.DebugFormat("Query Results Count: " + dictionary.Keys.Count);
+					foreach (string key in dictionary.Keys)
+					{
+						Logger.DebugFormat("\t" + key + ": [{0}] ", dictionary[key]);
+					}
+					queryResult.Add(dictionary);
+				}
+				return true;
+			}
+			catch (Exception ex)
+			{
+				Logger.DebugFormat("ExecQuery Error: " + ex.ToString());
+			}
+			Logger.DebugFormat("ExecQuery end");
+			return false;
+		}
+
+		private bool ExecuteQuery(WMI_QUERIES queryItem, out ArrayList queryResult)
+		{
+			Logger.DebugFormat("ExecuteQuery start");
+			string nameSpace;
+			SelectQuery query;
+			if (GetQuery(queryItem, out nameSpace, out query))
+			{
+				Logger.DebugFormat("ExecuteQuery end");
+				return ExecQuery(nameSpace, query, out queryResult);
+			}
+			queryResult = null;
+			Logger.DebugFormat("queryResult: null");
+			Logger.DebugFormat("ExecuteQuery end");
+			return false;
+		}
+
+		/// <summary>
+		/// Returns string.Empty instead of throwing when the key is missing.
+		/// </summary>
+		private string GetValue(Dictionary<string, string> dict, string key)
+		{
+			string empty = string.Empty;
+			try
+			{
+				return dict[key];
+			}
+			catch (Exception ex)
+			{
+				if (Logger.IsErrorEnabled)
+				{
+					Logger.ErrorFormat("GetValue: exception caught getting value using key:{0} error:{1}", key, ex.Message);
+				}
+			}
+			return empty;
+		}
+
+		private string FormateOSName(string caption)
+		{
+			string text = caption;
+			// Every caption containing Microsoft, Windows, 2003 and Server is reduced to a single
+			// fixed name.
+			if (-1 != text.IndexOf("Microsoft") && -1 != text.IndexOf("Windows") && -1 != text.IndexOf("2003") && -1 != text.IndexOf("Server"))
+			{
+				text = "Microsoft Windows 2003 Server";
+			}
+			return text;
+		}
+
+		private string FilterIPv6(string ips)
+		{
+			string text = "";
+			string[] array = ips.Split(',');
+			foreach (string text2 in array)
+			{
+				if (text2.IndexOf(':') == -1)
+				{
+					text = text + text2 + ',';
+				}
+			}
+			return text.Length > 0 ? text.Substring(0, text.Length - 1) : text;
+		}
+
+		private string RoundNumber(string input, int unit)
+		{
+			int d = int.Parse(input);
+			// Rounds to the nearest multiple of unit using banker's rounding. For example, 2595
+			// with unit 10 gives 259.5, which rounds to 260, so the result is 2600.
+			return ((int)decimal.Round((decimal)d / (decimal)unit, 0) * unit).ToString();
+		}
+
+		/// <summary>
+		/// Returns the first name that resolves back to the same address. It returns null if none
+		/// does. IPAddress.Parse throws on a malformed entry.
+		/// </summary>
+		private string ResolveIPs(string ipString)
+		{
+			string ipaddr = null;
+			string[] array = ipString.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			foreach (string ipAddrStr in array)
+			{
+				ipaddr = ResolveIP(System.Net.IPAddress.Parse(ipAddrStr.Trim()), false);
+				if (!string.IsNullOrEmpty(ipaddr))
+				{
+					return ipaddr;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Forward-confirms a reverse lookup: the name has to resolve back to ipAddr. Lookup errors
+		/// count as no match.
+		/// </summary>
+		private bool CheckValidHost(System.Net.IPAddress ipAddr, string strHost)
+		{
+			try
+			{
+				IPHostEntry hostEntry = Dns.GetHostEntry(strHost);
+				System.Net.IPAddress[] addressList = hostEntry.AddressList;
+				foreach (System.Net.IPAddress ipAddress in addressList)
+				{
+					if (ipAddr.Equals(ipAddress))
+					{
+						return true;
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			return false;
+		}
+
+		private string ResolveIP(System.Net.IPAddress ipaddr, bool bSetIPAsDefault)
+		{
+			string text = null;
+			try
+			{
+				IPHostEntry hostEntry = Dns.GetHostEntry(ipaddr);
+				if (CheckValidHost(ipaddr, hostEntry.HostName))
+				{
+					text = hostEntry.HostName;
+				}
+				else
+				{
+					string[] aliases = hostEntry.Aliases;
+					foreach (string strHost in aliases)
+					{
+						if (CheckValidHost(ipaddr, strHost))
+						{
+							text = strHost;
+							break;
+						}
+					}
+				}
+			}
+			catch (Exception)
+			{
+				text = null;
+			}
+			if (string.IsNullOrEmpty(text) && bSetIPAsDefault)
+			{
+				text = ipaddr.ToString();
+			}
+			return text;
+		}
+
+		/// <summary>
+		/// Keeps only characters from 32 through 126, so control characters and non-ASCII text are
+		/// removed.
+		/// </summary>
+		private string FilterAscii(string strInput)
+		{
+			return string.Join("", Enumerable.Where(strInput, (char ch) =>
+				ch > 31 && ch < 127));
+		}
+
+		/// <summary>
+		/// Maps an SMBIOS chassis code to a name. A multi-value input such as "9, 10" does not
+		/// match any case and gives "Unknown".
+		/// </summary>
+		private string GetChassisName(string input)
+		{
+			string result = "Unknown";
+			if (string.IsNullOrEmpty(input))
+			{
+				return result;
+			}
+			switch (input)
+			{
+			case "1":
+				result = "Other";
+				break;
+			case "2":
+				result = "Unknown";
+				break;
+			case "3":
+				result = "Desktop";
+				break;
+			case "4":
+				result = "Low Profile Desktop";
+				break;
+			case "5":
+				result = "Pizza Box";
+				break;
+			case "6":
+				result = "Mini Tower";
+				break;
+			case "7":
+				result = "Tower";
+				break;
+			case "8":
+				result = "Portable";
+				break;
+			case "9":
+				result = "Laptop";
+				break;
+			case "10":
+				result = "Notebook";
+				break;
+			case "11":
+				result = "Handheld";
+				break;
+			case "12":
+				result = "Docking Station";
+				break;
+			case "13":
+				result = "All-in-One";
+				break;
+			case "14":
+				result = "Sub-Notebook";
+				break;
+			case "15":
+				result = "Space Saving";
+				break;
+			case "16":
+				result = "Lunch Box";
+				break;
+			case "17":
+				result = "Main System Chassis";
+				break;
+			case "18":
+				result = "Expansion Chassis";
+				break;
+			case "19":
+				result = "Sub-Chassis";
+				break;
+			case "20":
+				result = "Bus Expansion Chassis";
+				break;
+			case "21":
+				result = "Peripheral Chassis";
+				break;
+			case "22":
+				result = "Storage Chassis";
+				break;
+			case "23":
+				result = "Rack Mount Chassis";
+				break;
+			case "24":
+				result = "Sealed-case PC";
+				break;
+			case "25":
+				result = "Multi-system chassis";
+				break;
+			case "26":
+				result = "Compact PCI";
+				break;
+			case "27":
+				result = "Advanced TCA";
+				break;
+			case "28":
+				result = "Blade";
+				break;
+			case "29":
+				result = "Blade Enclosure";
+				break;
+			case "30":
+				result = "Tablet";
+				break;
+			case "31":
+				result = "Convertible";
+				break;
+			case "32":
+				result = "Detachable";
+				break;
+			case "33":
+				result = "IoT Gateway";
+				break;
+			case "34":
+				result = "Embedded PC";
+				break;
+			case "35":
+				result = "Mini PC";
+				break;
+			case "36":
+				result = "Stick PC";
+				break;
+			default:
+				result = "Unknown";
+				break;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Turns the stored query rows into CIM tables in tCims. The order matters: the enclosure
+		/// serial must be read before ComputerSystemProduct, and batteries before portable
+		/// batteries so the records can be merged. It returns false early when a stored result is
+		/// null or an exception escapes. Tables added before that point stay in tCims.
+		/// </summary>
+		private bool PopulateAsset(List<T_CimData> tCims, Dictionary<WMI_QUERIES, ArrayList> queryResult)
+		{
+			Logger.DebugFormat("PopulateAsset start");
+			Dictionary<string, string> theComputerSystemData = new Dictionary<string, string>();
+			Dictionary<string, string> theOSData = new Dictionary<string, string>();
+			List<Dictionary<string, string>> alNetAdapters = new List<Dictionary<string, string>>();
+			List<Dictionary<string, string>> alNACs = new List<Dictionary<string, string>>();
+			string text = string.Empty;
+			int num = 0;
+			try
+			{
+				if (queryResult != null)
+				{
+					// The indexer throws when the SystemEnclosure query failed. That skips every
+					// table and ends in the outer catch, returning false.
+					ArrayList arrayList = queryResult[WMI_QUERIES.WQL_Win32_SystemEnclosure];
+					if (arrayList != null && arrayList.Count > 0)
+					{
+						Logger.Debug("PopulateAsset: WQL_Win32_SystemEnclosure");
+						foreach (Dictionary<string, string> item in arrayList)
+						{
+							CimHelper.AddDataValue(theComputerSystemData, "ChassisType", GetChassisName(GetValue(item, "ChassisTypes")));
+							// When there are several enclosure rows, the last one wins.
+							// Placeholder serials like "unknown", "None" or "Default string" are
+							// cleared so the product IdentifyingNumber is used instead.
+							text = GetValue(item, "SerialNumber");
+							if (string.Compare(text, "unknown", true) == 0 || string.Compare(text, "None", true) == 0 || string.Compare(text, "Default string", true) == 0)
+							{
+								text = string.Empty;
+							}
+							Logger.DebugFormat("PopulateAsset: WQL_Win32_SystemEnclosure: systemEnclosureSerialNumber:{0}", text);
+						}
+					}
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_ComputerSystem))
+					{
+						ArrayList arrayList2 = queryResult[WMI_QUERIES.WQL_Win32_ComputerSystem];
+						if (arrayList2 == null)
+						{
+							return false;
+						}
+						num = 0;
+						foreach (Dictionary<string, string> item2 in arrayList2)
+						{
+							num++;
+							try
+							{
+								CimHelper.AddDataValue(theComputerSystemData, "Domain", item2["Domain"]);
+								CimHelper.AddDataValue(theComputerSystemData, "Manufacturer", item2["Manufacturer"]);
+								CimHelper.AddDataValue(theComputerSystemData, "Model", item2["Model"]);
+								CimHelper.AddDataValue(theComputerSystemData, "NetbiosName", item2["Name"]);
+								CimHelper.AddDataValue(theComputerSystemData, "SystemType", item2["SystemType"]);
+							}
+							catch (Exception ex)
+							{
+								Logger.DebugFormat("PopulateAsset: T_ComputerSystem Error: " + ex.ToString());
+							}
+						}
+						// The PhysicalMemory and PhysicalMemoryArray lookups are not guarded by
+						// ContainsKey. If either query failed, the whole population stops here.
+						ArrayList arrayList3 = queryResult[WMI_QUERIES.WQL_Win32_PhysicalMemory];
+						// The total is the sum of module capacities, not the ComputerSystem
+						// TotalPhysicalMemory property. For example, two 8589934592-byte modules
+						// give 17179869184. Slots counts every returned row, including rows whose
+						// capacity did not parse.
+						ulong num2 = 0uL;
+						string s = "";
+						ulong result5 = 0uL;
+						int num3 = 0;
+						if (arrayList3 != null && arrayList3.Count > 0)
+						{
+							foreach (Dictionary<string, string> item3 in arrayList3)
+							{
+								s = item3["Capacity"];
+								if (!string.IsNullOrEmpty(s) && ulong.TryParse(s, out result5))
+								{
+									num2 += result5;
+								}
+							}
+							num3 = arrayList3.Count;
+						}
+						CimHelper.AddDataValue(theComputerSystemData, "TotalPhysicalMemory", num2.ToString("g"));
+						CimHelper.AddDataValue(theComputerSystemData, "PopulatedMemory_Slots", num3.ToString("g"));
+						ArrayList arrayList4 = queryResult[WMI_QUERIES.WQL_Win32_PhysicalMemoryArray];
+						uint result6 = 0u;
+						// Only the first array row is read. If it does not parse, TryParse leaves
+						// result6 at 0, so 0 slots are reported.
+						foreach (Dictionary<string, string> item4 in arrayList4)
+						{
+							string s2;
+							if (string.IsNullOrEmpty(s2 = item4["MemoryDevices"]) || !uint.TryParse(s2, out result6))
+							{
+							}
+							break;
+						}
+						CimHelper.AddDataValue(theComputerSystemData, "TotalMemory_Slots", result6.ToString("g"));
+					}
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_ComputerSystemProduct))
+					{
+						ArrayList arrayList5 = queryResult[WMI_QUERIES.WQL_Win32_ComputerSystemProduct];
+						if (arrayList5 != null)
+						{
+							num = 0;
+							foreach (Dictionary<string, string> item5 in arrayList5)
+							{
+								try
+								{
+									num++;
+									// A non-empty enclosure serial overrides IdentifyingNumber as
+									// SerialNumber.
+									if (!string.IsNullOrEmpty(text))
+									{
+										if (Logger.IsDebugEnabled)
+										{
+											Logger.DebugFormat("PopulateAsset: enclosureSerialNumber:{0} IdentifyingNumber:{1}", text, GetValue(item5, "IdentifyingNumber"));
+										}
+										CimHelper.AddDataValue(theComputerSystemData, "SerialNumber", text);
+									}
+									else
+									{
+										CimHelper.AddDataValue(theComputerSystemData, "SerialNumber", GetValue(item5, "IdentifyingNumber"));
+									}
+									if (!string.IsNullOrEmpty(item5["UUID"]))
+									{
+										CimHelper.AddDataValue(theComputerSystemData, "HostID", CimHelper.reorderVMwareUUID(item5["UUID"]));
+									}
+								}
+								catch (Exception ex2)
+								{
+									Logger.DebugFormat("PopulateAsset: T_ComputerSystem2 Error: " + ex2.ToString());
+								}
+							}
+						}
+					}
+					// Only one of the two OS results can exist, because the reduced query runs
+					// only after the full one fails.
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_OperatingSystem_FULL))
+					{
+						ArrayList arrayList6 = queryResult[WMI_QUERIES.WQL_Win32_OperatingSystem_FULL];
+						if (arrayList6 != null)
+						{
+							num = 0;
+							foreach (Dictionary<string, string> item6 in arrayList6)
+							{
+								num++;
+								try
+								{
+									string value2 = FormateOSName(item6["Caption"]);
+									CimHelper.AddDataValue(theOSData, "ReportedOS", value2);
+									CimHelper.AddDataValue(theOSData, "CSDVersion", item6["CSDVersion"]);
+									CimHelper.AddDataValue(theOSData, "ServicePackMajor", item6["ServicePackMajorVersion"]);
+									CimHelper.AddDataValue(theOSData, "ServicePackMinor", item6["ServicePackMinorVersion"]);
+									CimHelper.AddDataValue(theOSData, "SerialNumber", item6["SerialNumber"]);
+									CimHelper.AddDataValue(theOSData, "Version", item6["Version"]);
+									CimHelper.AddDataValue(theOSData, "OSType", item6["OSType"]);
+									CimHelper.AddDataValue(theOSData, "OSArchitecture", item6["OSArchitecture"]);
+									CimHelper.AddDataValue(theOSData, "OperatingSystemSKU", item6["OperatingSystemSKU"]);
+									CimHelper.AddDataValue(theOSData, "OSProductSuite", item6["OSProductSuite"]);
+									CimHelper.AddDataValue(theOSData, "OtherTypeDescription", item6["OtherTypeDescription"]);
+									CimHelper.AddDataValue(theOSData, "SuiteMask", item6["SuiteMask"]);
+								}
+								catch (Exception ex3)
+								{
+									Logger.DebugFormat("PopulateAsset: T_OperatingSystem Error: " + ex3.ToString());
+								}
+							}
+						}
+					}
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_OperatingSystem))
+					{
+						ArrayList arrayList7 = queryResult[WMI_QUERIES.WQL_Win32_OperatingSystem];
+						if (arrayList7 != null)
+						{
+							num = 0;
+							foreach (Dictionary<string, string> item7 in arrayList7)
+							{
+								num++;
+								try
+								{
+									string value3 = FormateOSName(item7["Caption"]);
+									CimHelper.AddDataValue(theOSData, "ReportedOS", value3);
+									CimHelper.AddDataValue(theOSData, "CSDVersion", item7["CSDVersion"]);
+									CimHelper.AddDataValue(theOSData, "ServicePackMajor", item7["ServicePackMajorVersion"]);
+									CimHelper.AddDataValue(theOSData, "ServicePackMinor", item7["ServicePackMinorVersion"]);
+									CimHelper.AddDataValue(theOSData, "SerialNumber", item7["SerialNumber"]);
+									CimHelper.AddDataValue(theOSData, "Version", item7["Version"]);
+									CimHelper.AddDataValue(theOSData, "OSType", item7["OSType"]);
+									CimHelper.AddDataValue(theOSData, "OSProductSuite", item7["OSProductSuite"]);
+									CimHelper.AddDataValue(theOSData, "OtherTypeDescription", item7["OtherTypeDescription"]);
+								}
+								catch (Exception ex4)
+								{
+									Logger.DebugFormat("PopulateAsset: T_OperatingSystem2 Error: " + ex4.ToString());
+								}
+							}
+						}
+					}
+					// Batteries are collected from both Win32_Battery and Win32_PortableBattery
+					// into one table. Rows with no DeviceID or Name are dropped.
+					List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_Battery))
+					{
+						ArrayList arrayList8 = queryResult[WMI_QUERIES.WQL_Win32_Battery];
+						if (arrayList8 != null)
+						{
+							foreach (Dictionary<string, string> item8 in arrayList8)
+							{
+								try
+								{
+									if (string.IsNullOrEmpty(item8["DeviceID"]) || string.IsNullOrEmpty(item8["Name"]))
+									{
+										continue;
+									}
+									Dictionary<string, string> dictionary = new Dictionary<string, string>();
+									CimHelper.AddDataValue(dictionary, "BatteryDeviceID", item8["DeviceID"]);
+									CimHelper.AddDataValue(dictionary, "BatteryName", item8["Name"]);
+									CimHelper.AddDataValue(dictionary, "Description", item8["Description"]);
+									CimHelper.AddDataValue(dictionary, "Chemistry", item8["Chemistry"]);
+									CimHelper.AddDataValue(dictionary, "DesignVoltage", item8["DesignVoltage"]);
+									CimHelper.AddDataValue(dictionary, "DesignCapacity", item8["DesignCapacity"]);
+									list.Add(dictionary);
+								}
+								catch (Exception ex5)
+								{
+									Logger.DebugFormat("PopulateAsset: Win32_Battery Error: " + ex5.ToString());
+								}
+							}
+						}
+					}
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_PortableBattery))
+					{
+						ArrayList arrayList9 = queryResult[WMI_QUERIES.WQL_Win32_PortableBattery];
+						if (arrayList9 != null)
+						{
+							foreach (Dictionary<string, string> item9 in arrayList9)
+							{
+								Dictionary<string, string> dictionary2 = null;
+								try
+								{
+									if (string.IsNullOrEmpty(item9["DeviceID"]) || string.IsNullOrEmpty(item9["Name"]))
+									{
+										continue;
+									}
+									// A portable battery with the same DeviceID as a battery
+									// already collected is merged into that record. Only Location,
+									// Manufacturer and date are added to it. Otherwise a new
+									// record is created.
+									foreach (Dictionary<string, string> item10 in list)
+									{
+										string value = CimHelper.FindDataValue(item10, "BatteryDeviceID");
+										// FindDataValue can return null when a record has no
+										// BatteryDeviceID. Calling CompareTo on it then throws,
+										// and the row is logged and skipped.
+										if (value.CompareTo(item9["DeviceID"]) == 0)
+										{
+											dictionary2 = item10;
+											break;
+										}
+									}
+									if (dictionary2 == null)
+									{
+										dictionary2 = new Dictionary<string, string>();
+										CimHelper.AddDataValue(dictionary2, "BatteryDeviceID", item9["DeviceID"]);
+										CimHelper.AddDataValue(dictionary2, "BatteryName", item9["Name"]);
+										CimHelper.AddDataValue(dictionary2, "Description", item9["Description"]);
+										CimHelper.AddDataValue(dictionary2, "Chemistry", item9["Chemistry"]);
+										CimHelper.AddDataValue(dictionary2, "DesignVoltage", item9["DesignVoltage"]);
+										CimHelper.AddDataValue(dictionary2, "DesignCapacity", item9["DesignCapacity"]);
+										list.Add(dictionary2);
+									}
+									CimHelper.AddDataValue(dictionary2, "Location", item9["Location"]);
+									CimHelper.AddDataValue(dictionary2, "Manufacturer", item9["Manufacturer"]);
+									CimHelper.AddDataValue(dictionary2, "ManufacturerDate", item9["ManufactureDate"]);
+								}
+								catch (Exception ex6)
+								{
+									Logger.DebugFormat("PopulateAsset: Win32_PortableBattery Error: " + ex6.ToString());
+								}
+							}
+						}
+					}
+					CimHelper.AddCimDataTable(tCims, "Battery", BatteryKeys.FIELDS, BatteryKeys.KEYS, list.ToArray(), false);
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_NetworkAdapter))
+					{
+						ArrayList arrayList10 = queryResult[WMI_QUERIES.WQL_Win32_NetworkAdapter];
+						if (arrayList10 == null)
+						{
+							return false;
+						}
+						alNetAdapters.Clear();
+						num = 0;
+						foreach (Dictionary<string, string> item11 in arrayList10)
+						{
+							num++;
+							try
+							{
+								// Adapters with no description or MAC are left out. An empty
+								// adapter list later triggers the local network fallback.
+								if (!string.IsNullOrEmpty(item11["Description"]) && !string.IsNullOrEmpty(item11["MACAddress"]))
+								{
+									Dictionary<string, string> dictionary3 = new Dictionary<string, string>();
+									CimHelper.AddDataValue(dictionary3, "AdapterID", item11["DeviceID"]);
+									CimHelper.AddDataValue(dictionary3, "MACAddress", item11["MACAddress"]);
+									CimHelper.AddDataValue(dictionary3, "Description", item11["Description"]);
+									try
+									{
+										if (!string.IsNullOrEmpty(item11["Manufacturer"]))
+										{
+											CimHelper.AddDataValue(dictionary3, "Manufacturer", item11["Manufacturer"]);
+										}
+										if (!string.IsNullOrEmpty(item11["PNPDeviceID"]))
+										{
+											CimHelper.AddDataValue(dictionary3, "PNPDeviceID", item11["PNPDeviceID"]);
+										}
+									}
+									catch (Exception ex7)
+									{
+										Logger.ErrorFormat("PrepareData: WMI_QUERIES.WQL_Win32_NetworkAdapter record({0}), Exception {1} PNPDeviceID", num, ex7.ToString());
+									}
+									alNetAdapters.Add(dictionary3);
+								}
+							}
+							catch (Exception ex8)
+							{
+								Logger.ErrorFormat("PopulateAsset: Win32_NetworkAdapter Error: " + ex8.ToString());
+							}
+						}
+					}
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration))
+					{
+						ArrayList arrayList11 = queryResult[WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration];
+						if (arrayList11 == null)
+						{
+							return false;
+						}
+						alNACs.Clear();
+						num = 0;
+						foreach (Dictionary<string, string> item12 in arrayList11)
+						{
+							num++;
+							try
+							{
+								if (string.IsNullOrEmpty(item12["MACAddress"]) || string.IsNullOrEmpty(item12["Description"]))
+								{
+									continue;
+								}
+								Dictionary<string, string> dictionary4 = new Dictionary<string, string>();
+								if (!string.IsNullOrEmpty(item12["IPAddress"]))
+								{
+									new ArrayList();
+									// Only IPv4 entries are kept. One record object is reused and
+									// added once per address, so each address adds the same
+									// dictionary again. Its values are whatever AddDataValue
+									// leaves after the last address.
+									string[] array = FilterIPv6(item12["IPAddress"] ?? "").Split(',');
+									foreach (string text2 in array)
+									{
+										CimHelper.AddDataValue(dictionary4, "Description", item12["Description"]);
+										CimHelper.AddDataValue(dictionary4, "IPAddresses", text2.Trim());
+										// A reverse DNS lookup is made for every address, so slow
+										// DNS directly slows the scan.
+										string text3 = ResolveIPs(text2);
+										if (!string.IsNullOrEmpty(text3))
+										{
+											CimHelper.AddDataValue(dictionary4, "HostName", text3);
+										}
+										CimHelper.AddDataValue(dictionary4, "MACAddress", item12["MACAddress"]);
+										alNACs.Add(dictionary4);
+									}
+								}
+								else
+								{
+									CimHelper.AddDataValue(dictionary4, "Description", item12["Description"]);
+									CimHelper.AddDataValue(dictionary4, "MACAddress", item12["MACAddress"]);
+									alNACs.Add(dictionary4);
+								}
+							}
+							catch (Exception ex9)
+							{
+								Logger.DebugFormat("PopulateAsset: Win32_NetworkAdapterConfiguration Error: " + ex9.ToString());
+							}
+						}
+					}
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_Processor))
+					{
+						ArrayList arrayList12 = queryResult[WMI_QUERIES.WQL_Win32_Processor];
+						if (arrayList12 != null)
+						{
+							List<Dictionary<string, string>> list2 = new List<Dictionary<string, string>>();
+							num = 0;
+							foreach (Dictionary<string, string> item13 in arrayList12)
+							{
+								num++;
+								try
+								{
+									Dictionary<string, string> dictionary5 = new Dictionary<string, string>();
+									string text4 = null;
+									// The socket name is appended so that processors sharing a
+									// ProcessorId stay distinct. For example, "BFEBFBFF000906EA"
+									// and "CPU0" give "BFEBFBFF000906EA-CPU0".
+									text4 = (string.IsNullOrEmpty(item13["SocketDesignation"]) ? item13["ProcessorId"] : (item13["ProcessorId"] + "-" + item13["SocketDesignation"]));
+									CimHelper.AddDataValue(dictionary5, "CPUID", item13["DeviceID"]);
+									// The clock speed is rounded to the nearest 10, for example
+									// 2594 becomes 2590. int.Parse throws on null or empty input,
+									// and then the processor row is skipped.
+									CimHelper.AddDataValue(dictionary5, "MaxClockSpeed", RoundNumber(item13["MaxClockSpeed"], 10));
+									CimHelper.AddDataValue(dictionary5, "Description", string.IsNullOrEmpty(item13["Description"]) ? "Other" : item13["Description"]);
+									CimHelper.AddDataValue(dictionary5, "Name", item13["Name"]);
+									CimHelper.AddDataValue(dictionary5, "ProcessorID", text4);
+									CimHelper.AddDataValue(dictionary5, "ProcessorType", item13["ProcessorType"]);
+									CimHelper.AddDataValue(dictionary5, "Architecture", item13["Architecture"]);
+									list2.Add(dictionary5);
+								}
+								catch (Exception ex10)
+								{
+									Logger.ErrorFormat("PopulateAsset: Win32_Processor Error: " + ex10.ToString());
+								}
+							}
+							CimHelper.AddCimDataTable(tCims, "Processor", ProcessorKeys.FIELDS, ProcessorKeys.KEYS, list2.ToArray(), false);
+						}
+					}
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_LogicalDisk))
+					{
+						ArrayList arrayList13 = queryResult[WMI_QUERIES.WQL_Win32_LogicalDisk];
+						if (arrayList13 != null)
+						{
+							num = 0;
+							List<Dictionary<string, string>> list3 = new List<Dictionary<string, string>>();
+							foreach (Dictionary<string, string> item14 in arrayList13)
+							{
+								num++;
+								try
+								{
+									Dictionary<string, string> dictionary6 = new Dictionary<string, string>();
+									CimHelper.AddDataValue(dictionary6, "VolumeName", item14["DeviceID"]);
+									// A missing Size is reported as "0", for example on empty
+									// removable drives.
+									CimHelper.AddDataValue(dictionary6, "MaxCapacity", string.IsNullOrEmpty(item14["Size"]) ? "0" : item14["Size"]);
+									CimHelper.AddDataValue(dictionary6, "ProviderName", item14["ProviderName"]);
+									CimHelper.AddDataValue(dictionary6, "DriveType", item14["DriveType"]);
+									CimHelper.AddDataValue(dictionary6, "UniqueID", GetVolumeInformation.GetHardDriveName(item14["DeviceID"], item14["DriveType"], Logger));
+									list3.Add(dictionary6);
+								}
+								catch (Exception ex11)
+								{
+									Logger.DebugFormat("PopulateAsset: Win32_LogicalDevice Error: " + ex11.ToString());
+								}
+							}
+							CimHelper.AddCimDataTable(tCims, "LogicalDevice", LogicalDeviceKeys.FIELDS, LogicalDeviceKeys.KEYS, list3.ToArray(), false);
+						}
+					}
+					// Physical disks and CD-ROM drives share one MediaAccessDevice table.
+					List<Dictionary<string, string>> list4 = new List<Dictionary<string, string>>();
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_DiskDrive))
+					{
+						ArrayList arrayList14 = queryResult[WMI_QUERIES.WQL_Win32_DiskDrive];
+						if (arrayList14 != null)
+						{
+							num = 0;
+							new ArrayList();
+							foreach (Dictionary<string, string> item15 in arrayList14)
+							{
+								num++;
+								try
+								{
+									Dictionary<string, string> dictionary7 = new Dictionary<string, string>();
+									CimHelper.AddDataValue(dictionary7, "UniqueID", item15["DeviceID"]);
+									CimHelper.AddDataValue(dictionary7, "Capabilities", item15["Capabilities"]);
+									CimHelper.AddDataValue(dictionary7, "Capacity", string.IsNullOrEmpty(item15["Size"]) ? "0" : item15["Size"]);
+									CimHelper.AddDataValue(dictionary7, "MediaType", item15["MediaType"]);
+									list4.Add(dictionary7);
+								}
+								catch (Exception ex12)
+								{
+									Logger.DebugFormat("PopulateAsset: T_MediaAccessDevice Error: " + ex12.ToString());
+								}
+							}
+						}
+					}
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_CDROMDrive))
+					{
+						ArrayList arrayList15 = queryResult[WMI_QUERIES.WQL_Win32_CDROMDrive];
+						if (arrayList15 != null)
+						{
+							num = 0;
+							foreach (Dictionary<string, string> item16 in arrayList15)
+							{
+								num++;
+								try
+								{
+									Dictionary<string, string> dictionary8 = new Dictionary<string, string>();
+									CimHelper.AddDataValue(dictionary8, "UniqueID", item16["DeviceID"]);
+									CimHelper.AddDataValue(dictionary8, "Capabilities", item16["Capabilities"]);
+									CimHelper.AddDataValue(dictionary8, "Capacity", string.IsNullOrEmpty(item16["Size"]) ? "0" : item16["Size"]);
+									CimHelper.AddDataValue(dictionary8, "MediaType", item16["MediaType"]);
+									list4.Add(dictionary8);
+								}
+								catch (Exception ex13)
+								{
+									Logger.ErrorFormat("PopulateAsset: T_MediaAccessDevice2 Error: " + ex13.ToString());
+								}
+							}
+						}
+					}
+					CimHelper.AddCimDataTable(tCims, "MediaAccessDevice", MediaAccessDeviceKeys.FIELDS, MediaAccessDeviceKeys.KEYS, list4.ToArray(), false);
+					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_VideoController))
+					{
+						ArrayList arrayList16 = queryResult[WMI_QUERIES.WQL_Win32_VideoController];
+						if (arrayList16 != null)
+						{
+							List<Dictionary<string, string>> list5 = new List<Dictionary<string, string>>();
+							num = 0;
+							foreach (Dictionary<string, string> item17 in arrayList16)
+							{
+								num++;
+								try
+								{
+									// Rows from this named mirror driver are left out of the video
+									// table. A null Name throws, and the row is logged and
+									// skipped.
+									if (!item17["Name"].Equals("DesktopAuthority Mirror Driver"))
+									{
+										Dictionary<string, string> dictionary9 = new Dictionary<string, string>();
+										CimHelper.AddDataValue(dictionary9, "VideoControllerID", item17["DeviceID"]);
+										CimHelper.AddDataValue(dictionary9, "AdapterRAM", string.IsNullOrEmpty(item17["AdapterRAM"]) ? "0" : item17["AdapterRAM"]);
+										CimHelper.AddDataValue(dictionary9, "Name", item17["Name"]);
+										CimHelper.AddDataValue(dictionary9, "Description", item17["Description"]);
+										list5.Add(dictionary9);
+									}
+								}
+								catch (Exception ex14)
+								{
+									Logger.ErrorFormat("PopulateAsset: T_VideoController Error: " + ex14.ToString());
+								}
+							}
+							CimHelper.AddCimDataTable(tCims, "VideoController", VideoControllerKeys.FIELDS, VideoControllerKeys.KEYS, list5.ToArray(), false);
+						}
+					}
+				}
+				// The ComputerSystem and OS tables are always added, even when queryResult was
+				// null.
+				CimHelper.AddCimDataTable(tCims, "ComputerSystem", ComputerSystemKeys.FIELDS, ComputerSystemKeys.KEYS, theComputerSystemData);
+				string text5 = CimHelper.FindDataValue(theOSData, "ReportedOS");
+				// If neither OS query produced a caption, a basic OS name and version are filled
+				// in from Environment.
+				if (text5 == null)
+				{
+					ExecuteOSDiscoveryLocal(theOSData);
+				}
+				CimHelper.AddCimDataTable(tCims, "OperatingSystem", OperatingSystemKeys.FIELDS, OperatingSystemKeys.KEYS, theOSData);
+				string text6 = null;
+				if (alNetAdapters.Count > 0)
+				{
+					text6 = CimHelper.FindDataValue(alNetAdapters[0], "MACAddress");
+				}
+				// The local interfaces are added to the existing WMI lists only when no adapter
+				// with a MAC came from WMI. Any WMI NAC records are kept next to them.
+				if (text6 == null)
+				{
+					ExecuteNetworkDiscoveryLocal(alNACs, alNetAdapters);
+				}
+				CimHelper.AddCimDataTable(tCims, "NetworkAdapter", NetworkAdapterKeys.FIELDS, NetworkAdapterKeys.KEYS, alNetAdapters.ToArray(), false);
+				CimHelper.AddCimDataTable(tCims, "NetworkAdapterConfiguration", NetworkAdapterConfigurationKeys.FIELDS, NetworkAdapterConfigurationKeys.KEYS, alNACs.ToArray(), false);
+			}
+			catch (Exception ex15)
+			{
+				Logger.ErrorFormat("PopulateAsset Error: " + ex15.ToString());
+				return false;
+			}
+			Logger.DebugFormat("PopulateAsset end");
+			return true;
+		}
+
+		public T_AssetData DoSelfDiscoveryScan(List<T_KeyValuePair> tKeyValuePairs)
+		{
+			Logger.DebugFormat("DoSelfDiscoveryScan start");
+			if (Logger.IsDebugEnabled)
+			{
+				Logger.DebugFormat("NALocalAssetScanner DoSelfDiscoveryScan started");
+			}
+			List<T_CimData> list = new List<T_CimData>();
+			bool flag = false;
+			bool flag2 = false;
+			Dictionary<WMI_QUERIES, ArrayList> dictionary = new Dictionary<WMI_QUERIES, ArrayList>();
+			try
+			{
+					WMI_QUERIES wMI_QUERIES = WMI_QUERIES.WQL_Win32_NetworkAdapter;
+					Logger.DebugFormat("Next Query: " + wMI_QUERIES);
+					// Runs the queries in the order given by GetNextQueryByName. Only successful
+					// queries are stored, so every lookup in PopulateAsset that skips ContainsKey
+					// can throw KeyNotFoundException when a query failed. PopulateAsset's catch
+					// then stops the rest of the tables.
+					do
+					{
+					ArrayList queryResult;
+					flag2 = ExecuteQuery(wMI_QUERIES, out queryResult);
+						Logger.DebugFormat("queryOK: " + flag2);
+						if (queryResult != null)
+						{
+							Logger.DebugFormat("queryResult Count: " + queryResult.Count);
+						}
+						if (flag2)
+						{
+							// Dictionary.Add would throw on a duplicate key. The chain never
+							// visits a query twice, so each key is added at most once.
+							dictionary.Add(wMI_QUERIES, queryResult);
+							flag = true;
+						}
+						wMI_QUERIES = GetNextQueryByName(wMI_QUERIES, flag2);
+					Logger.DebugFormat("Next Query: " + wMI_QUERIES);
+					}
+				while (wMI_QUERIES != WMI_QUERIES.WQL_END);
+				// Any single successful query sets flag. The fallback below then runs only when no
+				// query succeeded at all or an exception escaped.
+				if (flag)
+				{
+					PopulateAsset(list, dictionary);
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.ErrorFormat("DoSelfRegistrationScan Error: " + ex.ToString());
+				flag = false;
+			}
+			// This fallback throws away anything already collected and rebuilds the list with only
+			// the locally read OS and network tables.
+			if (!flag)
+			{
+				Logger.DebugFormat("DoSelfDiscoveryScan. WMI discovery failed try to get alternative discovery");
+				Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
+				ExecuteOSDiscoveryLocal(dictionary2);
+				list = new List<T_CimData>();
+				CimHelper.AddCimDataTable(list, "OperatingSystem", OperatingSystemKeys.FIELDS, OperatingSystemKeys.KEYS, dictionary2);
+				List<Dictionary<string, string>> alNACs = new List<Dictionary<string, string>>();
+				List<Dictionary<string, string>> alNetAdapters = new List<Dictionary<string, string>>();
+				if (ExecuteNetworkDiscoveryLocal(alNACs, alNetAdapters))
+				{
+					CimHelper.AddCimDataTable(list, "NetworkAdapterConfiguration", NetworkAdapterConfigurationKeys.FIELDS, NetworkAdapterConfigurationKeys.KEYS, alNACs.ToArray(), false);
+					CimHelper.AddCimDataTable(list, "NetworkAdapter", NetworkAdapterKeys.FIELDS, NetworkAdapterKeys.KEYS, alNetAdapters.ToArray(), false);
+				}
+			}
+			// The agent_attributes table is always added, whether the WMI path or the fallback
+			// path was used.
+			List<Dictionary<string, string>> list2 = new List<Dictionary<string, string>>();
+			Dictionary<string, string> dictionary3 = new Dictionary<string, string>();
+			CimHelper.AddDataValue(dictionary3, "name", "XmppHeartbeat");
+			CimHelper.AddDataValue(dictionary3, "value", true.ToString().ToLower());
+			list2.Add(dictionary3);
+			CimHelper.AddCimDataTable(list, "agent_attributes", AgentAttributesKeys.FIELDS, AgentAttributesKeys.KEYS, list2.ToArray(), false);
+			Logger.DebugFormat("DoSelfDiscoveryScan end");
+			if (tKeyValuePairs != null)
+			{
+				Logger.DebugFormat("DoSelfDiscoveryScan Checking for ExtraDetails count {0}", tKeyValuePairs.Count);
+			}
+			if (m_WMI != null)
+			{
+				m_WMI.Disconnect();
+			}
+			// An empty list is passed on as null, the same as no list.
+			if (tKeyValuePairs != null && tKeyValuePairs.Count > 0)
+			{
+				return CimHelper.CreateLocalAssetData(list.ToArray(), tKeyValuePairs.ToArray());
+			}
+			return CimHelper.CreateLocalAssetData(list.ToArray(), null);
+		}
+
+		/// <summary>
+		/// Always records ReportedOS. It returns false only if reading the version failed.
+		/// </summary>
+		public bool ExecuteOSDiscoveryLocal(Dictionary<string, string> theOSData)
+		{
+			Logger.DebugFormat("RemoteExecutionWrapper.ExecuteOSDiscoveryLocal started");
+			bool result = false;
+			try
+				{
+					CimHelper.AddDataValue(theOSData, "ReportedOS", "Microsoft Windows");
+					CimHelper.AddDataValue(theOSData, "Version", Environment.OSVersion.Version.ToString());
+					result = true;
+				}
+			catch (Exception ex)
+			{
+				CimHelper.AddDataValue(theOSData, "ReportedOS", "Microsoft Windows");
+				Logger.ErrorFormat("RemoteExecutionWrapper.ExecuteOSDiscoveryLocal: cannot get OS info. Exception: " + ex.Message);
+			}
+			Logger.DebugFormat("RemoteExecutionWrapper.ExecuteOSDiscoveryLocal finished");
+			return result;
+		}
+
+		/// <summary>
+		/// Fills NAC and adapter records from .NET NetworkInterface data, skipping loopback, tunnel
+		/// and unknown types. It returns true if at least one record was added. An exception keeps
+		/// the records added so far.
+		/// </summary>
+		public bool ExecuteNetworkDiscoveryLocal(List<Dictionary<string, string>> alNACs, List<Dictionary<string, string>> alNetAdapters)
+		{
+			bool result = false;
+			Logger.DebugFormat("RemoteExecutionWrapper.ExecuteNetworkDiscoveryLocal started");
+			try
+			{
+				Dictionary<string, string> dictionary = new Dictionary<string, string>();
+				Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
+				NetworkInterface[] allNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+				NetworkInterface[] array = allNetworkInterfaces;
+				foreach (NetworkInterface networkInterface in array)
+				{
+					if (networkInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback && networkInterface.NetworkInterfaceType != NetworkInterfaceType.Tunnel && networkInterface.NetworkInterfaceType != NetworkInterfaceType.Unknown)
+					{
+						dictionary = new Dictionary<string, string>();
+						dictionary2 = new Dictionary<string, string>();
+						// The braces are removed from the interface GUID so that it matches the
+						// WMI-style adapter ID.
+						CimHelper.AddDataValue(dictionary2, "AdapterID", Regex.Replace(networkInterface.Id, "[\\{\\}]", ""));
+						CimHelper.AddDataValue(dictionary, "AdapterType", "");
+						networkInterface.GetIPProperties();
+						PhysicalAddress physicalAddress = networkInterface.GetPhysicalAddress();
+						byte[] addressBytes = physicalAddress.GetAddressBytes();
+						// The MAC is formatted as colon-separated hex pairs, for example
+						// 00:1A:2B:3C:4D:5E. An empty address gives an empty string.
+						string value = string.Join(":", System.Linq.Enumerable.Select(addressBytes, (byte x) => x.ToString("X2")));
+						CimHelper.AddDataValue(dictionary, "MACAddress", value);
+						CimHelper.AddDataValue(dictionary2, "MACAddress", value);
+						CimHelper.AddDataValue(dictionary, "Description", networkInterface.Description);
+						CimHelper.AddDataValue(dictionary2, "Description", networkInterface.Description);
+
+						IPInterfaceProperties properties = networkInterface.GetIPProperties();
+
+						var dnsServer = properties.DnsAddresses;
+						// Link-local, multicast and site-local IPv6 addresses are left out of the
+						// DNS, DHCP, IP and gateway lists.
+						string listDnsServer = string.Join(", ", dnsServer.Where(addr => !addr.IsIPv6LinkLocal && !addr.IsIPv6Multicast && !addr.IsIPv6SiteLocal));
+						CimHelper.AddDataValue(dictionary, "DNSServer", listDnsServer);
+					
+						var dhcpServer = properties.DhcpServerAddresses;
+						string listDhcpServer = string.Join(", ", dhcpServer.Where(addr => !addr.IsIPv6LinkLocal && !addr.IsIPv6Multicast && !addr.IsIPv6SiteLocal));
+						CimHelper.AddDataValue(dictionary, "DHCPServer", listDhcpServer);
+
+						string listIP = string.Join(", ", properties.UnicastAddresses.Where(addr => !addr.Address.IsIPv6LinkLocal && !addr.Address.IsIPv6Multicast && !addr.Address.IsIPv6SiteLocal).Select(x => x.Address));
+						CimHelper.AddDataValue(dictionary, "IPAddresses", listIP?.Trim());
+						string listGateway = string.Join(", ", properties.GatewayAddresses.Where(addr => !addr.Address.IsIPv6LinkLocal && !addr.Address.IsIPv6Multicast && !addr.Address.IsIPv6SiteLocal).Select(x => x.Address));
+						CimHelper.AddDataValue(dictionary, "Gateway", listGateway);
+
+						alNACs.Add(dictionary);
+						alNetAdapters.Add(dictionary2);
+					}
+				}
+				if (alNACs.Count > 0 || alNetAdapters.Count > 0)
+				{
+					result = true;
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.ErrorFormat("RemoteExecutionWrapper.ExecuteNetworkDiscoveryLocal: cannot get network info. Exception: " + ex.Message);
+			}
+			Logger.ErrorFormat("RemoteExecutionWrapper.ExecuteNetworkDiscoveryLocal finished");
+			return result;
+		}
+	}
+}
