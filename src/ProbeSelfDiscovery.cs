@@ -960,13 +960,12 @@ namespace com.branovik.agent.ncentralassettag
 								if (!string.IsNullOrEmpty(item12["IPAddress"]))
 								{
 									new ArrayList();
-									// Only IPv4 entries are kept. One record object is reused and
-									// added once per address, so each address adds the same
-									// dictionary again. Its values are whatever AddDataValue
-									// leaves after the last address.
+									// Only IPv4 entries are kept, and each address gets a record
+									// of its own.
 									string[] array = FilterIPv6(item12["IPAddress"] ?? "").Split(',');
 									foreach (string text2 in array)
 									{
+										dictionary4 = new Dictionary<string, string>();
 										CimHelper.AddDataValue(dictionary4, "Description", item12["Description"]);
 										CimHelper.AddDataValue(dictionary4, "IPAddresses", text2.Trim());
 										// A reverse DNS lookup is made for every address, so slow

@@ -21,7 +21,7 @@ namespace com.branovik.agent.ncentralassettag
         private RegistryCommand remoteRegistryCommand = null;
         private WMIConnection m_wmiConnection = null;
         private IAgentLog logger = null;
-        private string defaultNamespace = @"root\defualt";
+        private string defaultNamespace = @"root\default";
         private string HKEY_LOCAL_MACHINE = "HKEY_LOCAL_MACHINE";
         private string m_username = "";
         private string m_password = "";
