@@ -30,40 +30,19 @@ namespace NcentralAssetTagTests
             Assert.Equal(created, values);
         }
 
-        [Fact]
-        public void RegistryTagAloneIsCopiedToWmiAndTheFile()
+        [Theory]
+        [InlineData(true, false, true)]
+        [InlineData(true, true, false)]
+        [InlineData(false, true, true)]
+        public void TagLeftInOneStoreIsCopiedToTheOthers(bool wmi, bool registry, bool file)
         {
-            string registry = Reconcile()["registry"];
-            tag.Delete(true, false, true);
-            Assert.Equal(new Dictionary<string, string> { { "wmi", null }, { "registry", registry }, { "file", "" } }, tag.CheckValues());
+            string tagValue = Reconcile()["file"];
+            tag.Delete(wmi, registry, file);
+            Assert.Equal(new Dictionary<string, string> { { "wmi", wmi ? null : tagValue }, { "registry", registry ? null : tagValue }, { "file", file ? "" : tagValue } }, tag.CheckValues());
 
             Reconcile();
 
-            Assert.Equal(new Dictionary<string, string> { { "wmi", registry }, { "registry", registry }, { "file", registry } }, tag.CheckValues());
-        }
-
-        [Fact]
-        public void FileTagAloneIsCopiedToWmiAndTheRegistry()
-        {
-            string file = Reconcile()["file"];
-            tag.Delete(true, true, false);
-            Assert.Equal(new Dictionary<string, string> { { "wmi", null }, { "registry", null }, { "file", file } }, tag.CheckValues());
-
-            Reconcile();
-
-            Assert.Equal(new Dictionary<string, string> { { "wmi", file }, { "registry", file }, { "file", file } }, tag.CheckValues());
-        }
-
-        [Fact]
-        public void WmiTagAloneIsCopiedToTheRegistryAndTheFile()
-        {
-            string wmi = Reconcile()["wmi"];
-            tag.Delete(false, true, true);
-            Assert.Equal(new Dictionary<string, string> { { "wmi", wmi }, { "registry", null }, { "file", "" } }, tag.CheckValues());
-
-            Reconcile();
-
-            Assert.Equal(new Dictionary<string, string> { { "wmi", wmi }, { "registry", wmi }, { "file", wmi } }, tag.CheckValues());
+            Assert.Equal(new Dictionary<string, string> { { "wmi", tagValue }, { "registry", tagValue }, { "file", tagValue } }, tag.CheckValues());
         }
 
         [Fact]
