@@ -624,9 +624,9 @@ namespace com.branovik.agent.ncentralassettag
 			{
 				if (queryResult != null)
 				{
-					// The indexer throws when the SystemEnclosure query failed. That skips every
-					// table and ends in the outer catch, returning false.
-					ArrayList arrayList = queryResult[WMI_QUERIES.WQL_Win32_SystemEnclosure];
+					// A failed SystemEnclosure query leaves no result; the other tables are still
+					// filled.
+					ArrayList arrayList = queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_SystemEnclosure) ? queryResult[WMI_QUERIES.WQL_Win32_SystemEnclosure] : null;
 					if (arrayList != null && arrayList.Count > 0)
 					{
 						Logger.Debug("PopulateAsset: WQL_Win32_SystemEnclosure");
@@ -668,9 +668,8 @@ namespace com.branovik.agent.ncentralassettag
 								Logger.DebugFormat("PopulateAsset: T_ComputerSystem Error: " + ex.ToString());
 							}
 						}
-						// The PhysicalMemory and PhysicalMemoryArray lookups are not guarded by
-						// ContainsKey. If either query failed, the whole population stops here.
-						ArrayList arrayList3 = queryResult[WMI_QUERIES.WQL_Win32_PhysicalMemory];
+						// A failed PhysicalMemory or PhysicalMemoryArray query counts as no rows.
+						ArrayList arrayList3 = queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_PhysicalMemory) ? queryResult[WMI_QUERIES.WQL_Win32_PhysicalMemory] : null;
 						// The total is the sum of module capacities, not the ComputerSystem
 						// TotalPhysicalMemory property. For example, two 8589934592-byte modules
 						// give 17179869184. Slots counts every returned row, including rows whose
@@ -693,7 +692,7 @@ namespace com.branovik.agent.ncentralassettag
 						}
 						CimHelper.AddDataValue(theComputerSystemData, "TotalPhysicalMemory", num2.ToString("g"));
 						CimHelper.AddDataValue(theComputerSystemData, "PopulatedMemory_Slots", num3.ToString("g"));
-						ArrayList arrayList4 = queryResult[WMI_QUERIES.WQL_Win32_PhysicalMemoryArray];
+						ArrayList arrayList4 = queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_PhysicalMemoryArray) ? queryResult[WMI_QUERIES.WQL_Win32_PhysicalMemoryArray] : new ArrayList();
 						uint result6 = 0u;
 						// Only the first array row is read. If it does not parse, TryParse leaves
 						// result6 at 0, so 0 slots are reported.
@@ -1198,9 +1197,7 @@ namespace com.branovik.agent.ncentralassettag
 					WMI_QUERIES wMI_QUERIES = WMI_QUERIES.WQL_Win32_NetworkAdapter;
 					Logger.DebugFormat("Next Query: " + wMI_QUERIES);
 					// Runs the queries in the order given by GetNextQueryByName. Only successful
-					// queries are stored, so every lookup in PopulateAsset that skips ContainsKey
-					// can throw KeyNotFoundException when a query failed. PopulateAsset's catch
-					// then stops the rest of the tables.
+					// queries are stored, so PopulateAsset checks ContainsKey before each lookup.
 					do
 					{
 					ArrayList queryResult;
@@ -1221,11 +1218,11 @@ namespace com.branovik.agent.ncentralassettag
 					Logger.DebugFormat("Next Query: " + wMI_QUERIES);
 					}
 				while (wMI_QUERIES != WMI_QUERIES.WQL_END);
-				// Any single successful query sets flag. The fallback below then runs only when no
-				// query succeeded at all or an exception escaped.
+				// Any single successful query sets flag. The fallback below then runs when no
+				// query succeeded at all, PopulateAsset failed or an exception escaped.
 				if (flag)
 				{
-					PopulateAsset(list, dictionary);
+					flag = PopulateAsset(list, dictionary);
 				}
 			}
 			catch (Exception ex)

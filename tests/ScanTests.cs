@@ -74,6 +74,24 @@ namespace NcentralAssetTagTests
             Assert.Equal(new[] { "2600" }, Column(data, "Processor", "MaxClockSpeed"));
         }
 
+        [Theory]
+        [InlineData("Win32_SystemEnclosure", "ChassisType", null)]
+        [InlineData("Win32_PhysicalMemory", "TotalPhysicalMemory", "0")]
+        [InlineData("Win32_PhysicalMemoryArray", "TotalMemory_Slots", "0")]
+        public void FailedHardwareQueryLeavesTheOtherTablesFromWmi(string className, string field, string expected)
+        {
+            UseMachine();
+            XDocument repository = XDocument.Load(RepositoryFile);
+            repository.Descendants("class").Single(c => (string)c.Attribute("name") == className).Remove();
+            repository.Save(RepositoryFile);
+
+            T_AssetData data = Scan();
+
+            Assert.Equal(new[] { expected }, Column(data, "ComputerSystem", field));
+            Assert.Equal(new[] { "Latitude 7420" }, Column(data, "ComputerSystem", "Model"));
+            Assert.Equal(new[] { "1", "2" }, Column(data, "NetworkAdapter", "AdapterID"));
+        }
+
         [Fact]
         public void EmptyRepositoryGivesTheLocalFallback()
         {
