@@ -141,10 +141,8 @@ namespace com.branovik.agent.ncentralassettag
                 }
                 else
                 {
-                   // Unlike the registry branch, the file result is not written back, so the
-                   // returned "file" entry keeps the old input value.
-                   string fileValuetagged =  fileHelper.TagDeviceFile(wmiValue);
-                   if (String.IsNullOrEmpty(fileValuetagged))
+                   fileValue =  fileHelper.TagDeviceFile(wmiValue);
+                   if (String.IsNullOrEmpty(fileValue))
                      {
                           if (Logger != null)
                           {
@@ -184,8 +182,8 @@ namespace com.branovik.agent.ncentralassettag
                     }
                     else
                     {
-                              string fileValuetagged =  fileHelper.TagDeviceFile(regValue);
-                              if (String.IsNullOrEmpty(fileValuetagged))
+                              fileValue =  fileHelper.TagDeviceFile(regValue);
+                              if (String.IsNullOrEmpty(fileValue))
                             {
                                 if (Logger != null)
                                 {

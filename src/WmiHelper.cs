@@ -337,10 +337,12 @@ namespace com.branovik.agent.ncentralassettag
                 ncentralAssetInstance.Put(options);
                 return true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                if (Logger != null)
+                    Logger.ErrorFormat("Exception During CreateNcentralAssetObject {0}", e);
             }
-            return true;
+            return false;
         }
 
         /// <summary>

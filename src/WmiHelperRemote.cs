@@ -404,9 +404,11 @@ namespace com.branovik.agent.ncentralassettag
                 obj.Put(options);
                 return true;
             }
-            catch (Exception)
+            catch (Exception err)
             {
-                return true;
+                if (logger != null)
+                    logger.ErrorFormat("Exception During CreateNcentralAssetObject {0}", err);
+                return false;
 
             }
         }
