@@ -47,8 +47,7 @@ namespace com.branovik.agent.ncentralassettag
                 try
                 {
                     folderName = GetBinFolder();
-                    DirectoryInfo  dir = null;
-                    dir = GetParent(folderName);
+                    DirectoryInfo  dir = GetParent(folderName);
 
                     // Each GetParent step can return null at a drive root, so the second step and
                     // the assignment only run on a non-null result.
@@ -302,8 +301,7 @@ namespace com.branovik.agent.ncentralassettag
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.Load(FullPath);
-                XmlNodeList nodeList;
-                nodeList = doc.SelectNodes("/NcentralAsset");
+                XmlNodeList nodeList = doc.SelectNodes("/NcentralAsset");
                 foreach (XmlNode node in nodeList)
                 {
                     // Throws if the element is absent; the catch below turns that into an empty

@@ -230,7 +230,7 @@ namespace com.branovik.agent.ncentralassettag
                       
                        // The same new value is written to all three stores so they agree from the
                        // start.
-                       string guid = com.branovik.agent.ncentralassettag.UUIDGen.CreateUUID(); 
+                       string guid = UUIDGen.CreateUUID(); 
                        wmiValue = wmiHelper.TagDeviceWmi(guid);
                        if (String.IsNullOrEmpty(wmiValue))
                           {

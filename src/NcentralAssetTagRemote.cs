@@ -45,8 +45,7 @@ namespace com.branovik.agent.ncentralassettag
 
             if (!string.IsNullOrEmpty(wmiValue)&&wmiValue.Length==52)
             {   //if goes in its already tagged
-               string wmiResult = ""; 
-               wmiResult = wmiHelperRemote.TagDeviceWmiRemote(wmiValue,suppressError);
+               string wmiResult = wmiHelperRemote.TagDeviceWmiRemote(wmiValue,suppressError);
                // A failed remote write leaves an empty entry in the result, which callers can use
                // to spot it.
                wmiValue = wmiResult;
@@ -60,8 +59,7 @@ namespace com.branovik.agent.ncentralassettag
             }
             if (!string.IsNullOrEmpty(regValue)&& regValue.Length==52)
             {   
-                string regResult = "";
-                regResult = regHelperRemote.TagDeviceRegistryRemote(regValue);
+                string regResult = regHelperRemote.TagDeviceRegistryRemote(regValue);
                 regValue = regResult;
                 if (String.IsNullOrEmpty(regResult))
                 {

@@ -158,7 +158,6 @@ namespace com.branovik.agent.ncentralassettag
 
         public  bool CreateRegistryKey()
         {
-            bool status = false;
             try
             {
                 if (RegistryUtil.CreateRegistryKey(RegistryUtil.Hive.LocalMachine, subkey))
@@ -193,7 +192,6 @@ namespace com.branovik.agent.ncentralassettag
         /// </summary>
         public bool SetRegistryKeyValue(string UUID)
         {
-            bool status = false;
              try
              {
                   

@@ -210,7 +210,6 @@ namespace com.branovik.agent.ncentralassettag
                 // ToString throws if UUID is null, and the catch then reports the value as null
                 // rather than empty.
                 wmivalue = assettagobj["UUID"].ToString();               
-                bool isInstance = assettagobj.ClassPath.IsInstance;
 
                 if (!string.IsNullOrEmpty(wmivalue))
                 {
@@ -250,7 +249,6 @@ namespace com.branovik.agent.ncentralassettag
                 assettagobj.Get();
 
                 wmivalue = assettagobj["UUID"].ToString();
-                bool isInstance = assettagobj.ClassPath.IsInstance;
                                
                 if (!string.IsNullOrEmpty(wmivalue))
                 {
@@ -325,13 +323,11 @@ namespace com.branovik.agent.ncentralassettag
             ManagementPath p = new ManagementPath(@"NcentralAssetTag");
             ManagementClass assetClassToAddObject = new ManagementClass(wmiScopeClass, p, null);
 
-            string NewUUID = UUID;
-
             try
             {
                 ManagementObject ncentralAssetInstance = assetClassToAddObject.CreateInstance();
                 ncentralAssetInstance["Id"] = 1;
-                ncentralAssetInstance["UUID"] = NewUUID;
+                ncentralAssetInstance["UUID"] = UUID;
                 PutOptions options = new PutOptions();
                 options.Type = PutType.UpdateOrCreate;
                 ncentralAssetInstance.Put(options);

@@ -194,9 +194,9 @@ namespace com.branovik.agent.ncentralassettag
                 if (!string.IsNullOrEmpty(nsname))
                 {
                     // The delete is given 15 seconds before it times out.
-                    var age = new TimeSpan(0, 0, 15);
+                    var timeout = new TimeSpan(0, 0, 15);
                     DeleteOptions options = new DeleteOptions();
-                    options.Timeout = age;
+                    options.Timeout = timeout;
                     ns.Delete(options);
                     return true;
                 }
@@ -264,7 +264,6 @@ namespace com.branovik.agent.ncentralassettag
                 // A record with no UUID property value makes ToString throw. The catch then
                 // reports it the same way as a missing record: false and null.
                 wmiValue = obj["UUID"].ToString();
-                bool isInstance = obj.ClassPath.IsInstance;
                 if (!string.IsNullOrEmpty(wmiValue))
                 {
                     tagExists = true;
@@ -298,7 +297,6 @@ namespace com.branovik.agent.ncentralassettag
                 var obj = new ManagementObject(wmiScopeClass, p, null);
                 obj.Get();
                 wmivalue = obj["UUID"].ToString();
-                bool isInstance = obj.ClassPath.IsInstance;
                 if (!string.IsNullOrEmpty(wmivalue))
                 {
                     tagExists = true;
@@ -330,7 +328,6 @@ namespace com.branovik.agent.ncentralassettag
                 var obj = new ManagementObject(wmiScopeClass, p, null);
                 obj.Get();
                 wmivalue = obj["UUID"].ToString();
-                bool isInstance = obj.ClassPath.IsInstance;
                 if (!string.IsNullOrEmpty(wmivalue))
                 {
                     tagExists = true;
@@ -391,14 +388,13 @@ namespace com.branovik.agent.ncentralassettag
         {
             ManagementPath p = new ManagementPath("NcentralAssetTag");
             var mc = new ManagementClass(wmiScopeClass, p, null);
-            string uuidvalue = UUID;
             try
             {
                 ManagementObject obj = mc.CreateInstance();
                 // Id is fixed at 1, and UpdateOrCreate overwrites the existing record rather than
                 // adding a second.
                 obj["Id"] = 1;
-                obj["UUID"] = uuidvalue;
+                obj["UUID"] = UUID;
                 PutOptions options = new PutOptions();
                 options.Type = PutType.UpdateOrCreate;
                 obj.Put(options);

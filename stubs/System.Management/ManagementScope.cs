@@ -73,11 +73,6 @@ namespace System.Management
         {
             get { return !string.IsNullOrEmpty(ClassName) && !instance; }
         }
-
-        public bool IsInstance
-        {
-            get { return instance; }
-        }
     }
 
     /// <summary>
