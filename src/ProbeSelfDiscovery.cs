@@ -57,9 +57,9 @@ namespace com.branovik.agent.ncentralassettag
 			switch (queryEnum)
 			{
 			case WMI_QUERIES.WQL_Win32_NetworkAdapter:
-				return queryOK ? WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration : WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration;
+				return WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration;
 			case WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration:
-				return queryOK ? WMI_QUERIES.WQL_Win32_ComputerSystem : WMI_QUERIES.WQL_Win32_ComputerSystem;
+				return WMI_QUERIES.WQL_Win32_ComputerSystem;
 			case WMI_QUERIES.WQL_Win32_ComputerSystem:
 				return WMI_QUERIES.WQL_Win32_OperatingSystem_FULL;
 			case WMI_QUERIES.WQL_Win32_OperatingSystem_FULL:
@@ -221,7 +221,7 @@ namespace com.branovik.agent.ncentralassettag
 		/// </summary>
 		private string GetPropertyValueString(PropertyData property)
 		{
-			string text = "";
+			string valueString = "";
 			if (property.IsArray)
 			{
 				try
@@ -230,34 +230,34 @@ namespace com.branovik.agent.ncentralassettag
 					{
 					case CimType.String:
 					{
-						string[] array4 = (string[])property.Value;
-						text = string.Join(", ", array4);
+						string[] values = (string[])property.Value;
+						valueString = string.Join(", ", values);
 						break;
 					}
 					case CimType.UInt16:
 					{
-						ushort[] array3 = (ushort[])property.Value;
-						text = string.Join(", ", array3);
+						ushort[] values = (ushort[])property.Value;
+						valueString = string.Join(", ", values);
 						break;
 					}
 					default:
 					{
-						object[] array2 = (object[])property.Value;
-						text = string.Join(", ", array2);
+						object[] values = (object[])property.Value;
+						valueString = string.Join(", ", values);
 						break;
 					}
 					}
 				}
 				catch (Exception)
 				{
-					text = property.Value.ToString();
+					valueString = property.Value.ToString();
 				}
 			}
 			else
 			{
-				text = property.Value.ToString().Trim();
+				valueString = property.Value.ToString().Trim();
 			}
-			return text;
+			return valueString;
 		}
 
 
@@ -286,29 +286,29 @@ namespace com.branovik.agent.ncentralassettag
 			Logger.DebugFormat("query: " + query.QueryString);
 			try
 			{
-				ManagementObjectCollection managementObjectCollection = ExecuteWQL(query.QueryString);
-				foreach (ManagementObject item in managementObjectCollection)
+				ManagementObjectCollection managementObjects = ExecuteWQL(query.QueryString);
+				foreach (ManagementObject managementObject in managementObjects)
 				{
-					Dictionary<string, string> dictionary = new Dictionary<string, string>();
-					PropertyDataCollection properties = item.Properties;
-					foreach (PropertyData item2 in properties)
+					Dictionary<string, string> row = new Dictionary<string, string>();
+					PropertyDataCollection properties = managementObject.Properties;
+					foreach (PropertyData property in properties)
 					{
-						if (item2.Value != null)
+						if (property.Value != null)
 						{
-							string propertyValueString = GetPropertyValueString(item2);
-							dictionary.Add(item2.Name, FilterAscii(propertyValueString));
+							string propertyValueString = GetPropertyValueString(property);
+							row.Add(property.Name, FilterAscii(propertyValueString));
 						}
 						else
 						{
-							dictionary.Add(item2.Name, null);
+							row.Add(property.Name, null);
 						}
 					}
-					Logger.DebugFormat("Query Results Count: " + dictionary.Keys.Count);
-					foreach (string key in dictionary.Keys)
+					Logger.DebugFormat("Query Results Count: " + row.Keys.Count);
+					foreach (string key in row.Keys)
 					{
-						Logger.DebugFormat("\t" + key + ": [{0}] ", dictionary[key]);
+						Logger.DebugFormat("\t" + key + ": [{0}] ", row[key]);
 					}
-					queryResult.Add(dictionary);
+					queryResult.Add(row);
 				}
 				return true;
 			}
@@ -341,7 +341,6 @@ namespace com.branovik.agent.ncentralassettag
 		/// </summary>
 		private string GetValue(Dictionary<string, string> dict, string key)
 		{
-			string empty = string.Empty;
 			try
 			{
 				return dict[key];
@@ -353,33 +352,33 @@ namespace com.branovik.agent.ncentralassettag
 					Logger.ErrorFormat("GetValue: exception caught getting value using key:{0} error:{1}", key, ex.Message);
 				}
 			}
-			return empty;
+			return string.Empty;
 		}
 
 		private string FormateOSName(string caption)
 		{
-			string text = caption;
+			string osName = caption;
 			// Every caption containing Microsoft, Windows, 2003 and Server is reduced to a single
 			// fixed name.
-			if (-1 != text.IndexOf("Microsoft") && -1 != text.IndexOf("Windows") && -1 != text.IndexOf("2003") && -1 != text.IndexOf("Server"))
+			if (-1 != osName.IndexOf("Microsoft") && -1 != osName.IndexOf("Windows") && -1 != osName.IndexOf("2003") && -1 != osName.IndexOf("Server"))
 			{
-				text = "Microsoft Windows 2003 Server";
+				osName = "Microsoft Windows 2003 Server";
 			}
-			return text;
+			return osName;
 		}
 
 		private string FilterIPv6(string ips)
 		{
-			string text = "";
-			string[] array = ips.Split(',');
-			foreach (string text2 in array)
+			string ipv4List = "";
+			string[] addresses = ips.Split(',');
+			foreach (string address in addresses)
 			{
-				if (text2.IndexOf(':') == -1)
+				if (address.IndexOf(':') == -1)
 				{
-					text = text + text2 + ',';
+					ipv4List = ipv4List + address + ',';
 				}
 			}
-			return text.Length > 0 ? text.Substring(0, text.Length - 1) : text;
+			return ipv4List.Length > 0 ? ipv4List.Substring(0, ipv4List.Length - 1) : ipv4List;
 		}
 
 		private string RoundNumber(string input, int unit)
@@ -387,7 +386,7 @@ namespace com.branovik.agent.ncentralassettag
 			int d = int.Parse(input);
 			// Rounds to the nearest multiple of unit using banker's rounding. For example, 2595
 			// with unit 10 gives 259.5, which rounds to 260, so the result is 2600.
-			return ((int)decimal.Round((decimal)d / (decimal)unit, 0) * unit).ToString();
+			return ((int)decimal.Round((decimal)d / unit, 0) * unit).ToString();
 		}
 
 		/// <summary>
@@ -397,8 +396,8 @@ namespace com.branovik.agent.ncentralassettag
 		private string ResolveIPs(string ipString)
 		{
 			string ipaddr = null;
-			string[] array = ipString.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-			foreach (string ipAddrStr in array)
+			string[] ips = ipString.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			foreach (string ipAddrStr in ips)
 			{
 				ipaddr = ResolveIP(System.Net.IPAddress.Parse(ipAddrStr.Trim()), false);
 				if (!string.IsNullOrEmpty(ipaddr))
@@ -435,13 +434,13 @@ namespace com.branovik.agent.ncentralassettag
 
 		private string ResolveIP(System.Net.IPAddress ipaddr, bool bSetIPAsDefault)
 		{
-			string text = null;
+			string hostName = null;
 			try
 			{
 				IPHostEntry hostEntry = Dns.GetHostEntry(ipaddr);
 				if (CheckValidHost(ipaddr, hostEntry.HostName))
 				{
-					text = hostEntry.HostName;
+					hostName = hostEntry.HostName;
 				}
 				else
 				{
@@ -450,7 +449,7 @@ namespace com.branovik.agent.ncentralassettag
 					{
 						if (CheckValidHost(ipaddr, strHost))
 						{
-							text = strHost;
+							hostName = strHost;
 							break;
 						}
 					}
@@ -458,13 +457,13 @@ namespace com.branovik.agent.ncentralassettag
 			}
 			catch (Exception)
 			{
-				text = null;
+				hostName = null;
 			}
-			if (string.IsNullOrEmpty(text) && bSetIPAsDefault)
+			if (string.IsNullOrEmpty(hostName) && bSetIPAsDefault)
 			{
-				text = ipaddr.ToString();
+				hostName = ipaddr.ToString();
 			}
-			return text;
+			return hostName;
 		}
 
 		/// <summary>
@@ -473,7 +472,7 @@ namespace com.branovik.agent.ncentralassettag
 		/// </summary>
 		private string FilterAscii(string strInput)
 		{
-			return string.Join("", Enumerable.Where(strInput, (char ch) =>
+			return string.Join("", strInput.Where(ch =>
 				ch > 31 && ch < 127));
 		}
 
