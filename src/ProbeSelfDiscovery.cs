@@ -617,7 +617,7 @@ namespace com.branovik.agent.ncentralassettag
 			Dictionary<string, string> theOSData = new Dictionary<string, string>();
 			List<Dictionary<string, string>> alNetAdapters = new List<Dictionary<string, string>>();
 			List<Dictionary<string, string>> alNACs = new List<Dictionary<string, string>>();
-			string text = string.Empty;
+			string enclosureSerialNumber = string.Empty;
 			int num = 0;
 			try
 			{
@@ -625,42 +625,42 @@ namespace com.branovik.agent.ncentralassettag
 				{
 					// A failed SystemEnclosure query leaves no result; the other tables are still
 					// filled.
-					ArrayList arrayList = queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_SystemEnclosure) ? queryResult[WMI_QUERIES.WQL_Win32_SystemEnclosure] : null;
-					if (arrayList != null && arrayList.Count > 0)
+					ArrayList enclosures = queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_SystemEnclosure) ? queryResult[WMI_QUERIES.WQL_Win32_SystemEnclosure] : null;
+					if (enclosures != null && enclosures.Count > 0)
 					{
 						Logger.Debug("PopulateAsset: WQL_Win32_SystemEnclosure");
-						foreach (Dictionary<string, string> item in arrayList)
+						foreach (Dictionary<string, string> enclosure in enclosures)
 						{
-							CimHelper.AddDataValue(theComputerSystemData, "ChassisType", GetChassisName(GetValue(item, "ChassisTypes")));
+							CimHelper.AddDataValue(theComputerSystemData, "ChassisType", GetChassisName(GetValue(enclosure, "ChassisTypes")));
 							// When there are several enclosure rows, the last one wins.
 							// Placeholder serials like "unknown", "None" or "Default string" are
 							// cleared so the product IdentifyingNumber is used instead.
-							text = GetValue(item, "SerialNumber");
-							if (string.Compare(text, "unknown", true) == 0 || string.Compare(text, "None", true) == 0 || string.Compare(text, "Default string", true) == 0)
+							enclosureSerialNumber = GetValue(enclosure, "SerialNumber");
+							if (string.Compare(enclosureSerialNumber, "unknown", true) == 0 || string.Compare(enclosureSerialNumber, "None", true) == 0 || string.Compare(enclosureSerialNumber, "Default string", true) == 0)
 							{
-								text = string.Empty;
+								enclosureSerialNumber = string.Empty;
 							}
-							Logger.DebugFormat("PopulateAsset: WQL_Win32_SystemEnclosure: systemEnclosureSerialNumber:{0}", text);
+							Logger.DebugFormat("PopulateAsset: WQL_Win32_SystemEnclosure: systemEnclosureSerialNumber:{0}", enclosureSerialNumber);
 						}
 					}
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_ComputerSystem))
 					{
-						ArrayList arrayList2 = queryResult[WMI_QUERIES.WQL_Win32_ComputerSystem];
-						if (arrayList2 == null)
+						ArrayList computerSystems = queryResult[WMI_QUERIES.WQL_Win32_ComputerSystem];
+						if (computerSystems == null)
 						{
 							return false;
 						}
 						num = 0;
-						foreach (Dictionary<string, string> item2 in arrayList2)
+						foreach (Dictionary<string, string> computerSystem in computerSystems)
 						{
 							num++;
 							try
 							{
-								CimHelper.AddDataValue(theComputerSystemData, "Domain", item2["Domain"]);
-								CimHelper.AddDataValue(theComputerSystemData, "Manufacturer", item2["Manufacturer"]);
-								CimHelper.AddDataValue(theComputerSystemData, "Model", item2["Model"]);
-								CimHelper.AddDataValue(theComputerSystemData, "NetbiosName", item2["Name"]);
-								CimHelper.AddDataValue(theComputerSystemData, "SystemType", item2["SystemType"]);
+								CimHelper.AddDataValue(theComputerSystemData, "Domain", computerSystem["Domain"]);
+								CimHelper.AddDataValue(theComputerSystemData, "Manufacturer", computerSystem["Manufacturer"]);
+								CimHelper.AddDataValue(theComputerSystemData, "Model", computerSystem["Model"]);
+								CimHelper.AddDataValue(theComputerSystemData, "NetbiosName", computerSystem["Name"]);
+								CimHelper.AddDataValue(theComputerSystemData, "SystemType", computerSystem["SystemType"]);
 							}
 							catch (Exception ex)
 							{
@@ -668,71 +668,68 @@ namespace com.branovik.agent.ncentralassettag
 							}
 						}
 						// A failed PhysicalMemory or PhysicalMemoryArray query counts as no rows.
-						ArrayList arrayList3 = queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_PhysicalMemory) ? queryResult[WMI_QUERIES.WQL_Win32_PhysicalMemory] : null;
+						ArrayList memoryModules = queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_PhysicalMemory) ? queryResult[WMI_QUERIES.WQL_Win32_PhysicalMemory] : null;
 						// The total is the sum of module capacities, not the ComputerSystem
 						// TotalPhysicalMemory property. For example, two 8589934592-byte modules
 						// give 17179869184. Slots counts every returned row, including rows whose
 						// capacity did not parse.
-						ulong num2 = 0uL;
-						string s = "";
-						ulong result5 = 0uL;
-						int num3 = 0;
-						if (arrayList3 != null && arrayList3.Count > 0)
+						ulong totalMemory = 0uL;
+						string capacity = "";
+						ulong moduleCapacity = 0uL;
+						int populatedSlots = 0;
+						if (memoryModules != null && memoryModules.Count > 0)
 						{
-							foreach (Dictionary<string, string> item3 in arrayList3)
+							foreach (Dictionary<string, string> memoryModule in memoryModules)
 							{
-								s = item3["Capacity"];
-								if (!string.IsNullOrEmpty(s) && ulong.TryParse(s, out result5))
+								capacity = memoryModule["Capacity"];
+								if (!string.IsNullOrEmpty(capacity) && ulong.TryParse(capacity, out moduleCapacity))
 								{
-									num2 += result5;
+									totalMemory += moduleCapacity;
 								}
 							}
-							num3 = arrayList3.Count;
+							populatedSlots = memoryModules.Count;
 						}
-						CimHelper.AddDataValue(theComputerSystemData, "TotalPhysicalMemory", num2.ToString("g"));
-						CimHelper.AddDataValue(theComputerSystemData, "PopulatedMemory_Slots", num3.ToString("g"));
-						ArrayList arrayList4 = queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_PhysicalMemoryArray) ? queryResult[WMI_QUERIES.WQL_Win32_PhysicalMemoryArray] : new ArrayList();
-						uint result6 = 0u;
+						CimHelper.AddDataValue(theComputerSystemData, "TotalPhysicalMemory", totalMemory.ToString("g"));
+						CimHelper.AddDataValue(theComputerSystemData, "PopulatedMemory_Slots", populatedSlots.ToString("g"));
+						ArrayList memoryArrays = queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_PhysicalMemoryArray) ? queryResult[WMI_QUERIES.WQL_Win32_PhysicalMemoryArray] : new ArrayList();
+						uint totalSlots = 0u;
 						// Only the first array row is read. If it does not parse, TryParse leaves
-						// result6 at 0, so 0 slots are reported.
-						foreach (Dictionary<string, string> item4 in arrayList4)
+						// totalSlots at 0, so 0 slots are reported.
+						foreach (Dictionary<string, string> memoryArray in memoryArrays)
 						{
-							string s2;
-							if (string.IsNullOrEmpty(s2 = item4["MemoryDevices"]) || !uint.TryParse(s2, out result6))
-							{
-							}
+							uint.TryParse(memoryArray["MemoryDevices"], out totalSlots);
 							break;
 						}
-						CimHelper.AddDataValue(theComputerSystemData, "TotalMemory_Slots", result6.ToString("g"));
+						CimHelper.AddDataValue(theComputerSystemData, "TotalMemory_Slots", totalSlots.ToString("g"));
 					}
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_ComputerSystemProduct))
 					{
-						ArrayList arrayList5 = queryResult[WMI_QUERIES.WQL_Win32_ComputerSystemProduct];
-						if (arrayList5 != null)
+						ArrayList products = queryResult[WMI_QUERIES.WQL_Win32_ComputerSystemProduct];
+						if (products != null)
 						{
 							num = 0;
-							foreach (Dictionary<string, string> item5 in arrayList5)
+							foreach (Dictionary<string, string> product in products)
 							{
 								try
 								{
 									num++;
 									// A non-empty enclosure serial overrides IdentifyingNumber as
 									// SerialNumber.
-									if (!string.IsNullOrEmpty(text))
+									if (!string.IsNullOrEmpty(enclosureSerialNumber))
 									{
 										if (Logger.IsDebugEnabled)
 										{
-											Logger.DebugFormat("PopulateAsset: enclosureSerialNumber:{0} IdentifyingNumber:{1}", text, GetValue(item5, "IdentifyingNumber"));
+											Logger.DebugFormat("PopulateAsset: enclosureSerialNumber:{0} IdentifyingNumber:{1}", enclosureSerialNumber, GetValue(product, "IdentifyingNumber"));
 										}
-										CimHelper.AddDataValue(theComputerSystemData, "SerialNumber", text);
+										CimHelper.AddDataValue(theComputerSystemData, "SerialNumber", enclosureSerialNumber);
 									}
 									else
 									{
-										CimHelper.AddDataValue(theComputerSystemData, "SerialNumber", GetValue(item5, "IdentifyingNumber"));
+										CimHelper.AddDataValue(theComputerSystemData, "SerialNumber", GetValue(product, "IdentifyingNumber"));
 									}
-									if (!string.IsNullOrEmpty(item5["UUID"]))
+									if (!string.IsNullOrEmpty(product["UUID"]))
 									{
-										CimHelper.AddDataValue(theComputerSystemData, "HostID", CimHelper.reorderVMwareUUID(item5["UUID"]));
+										CimHelper.AddDataValue(theComputerSystemData, "HostID", CimHelper.reorderVMwareUUID(product["UUID"]));
 									}
 								}
 								catch (Exception ex2)
@@ -746,28 +743,28 @@ namespace com.branovik.agent.ncentralassettag
 					// only after the full one fails.
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_OperatingSystem_FULL))
 					{
-						ArrayList arrayList6 = queryResult[WMI_QUERIES.WQL_Win32_OperatingSystem_FULL];
-						if (arrayList6 != null)
+						ArrayList operatingSystems = queryResult[WMI_QUERIES.WQL_Win32_OperatingSystem_FULL];
+						if (operatingSystems != null)
 						{
 							num = 0;
-							foreach (Dictionary<string, string> item6 in arrayList6)
+							foreach (Dictionary<string, string> os in operatingSystems)
 							{
 								num++;
 								try
 								{
-									string value2 = FormateOSName(item6["Caption"]);
-									CimHelper.AddDataValue(theOSData, "ReportedOS", value2);
-									CimHelper.AddDataValue(theOSData, "CSDVersion", item6["CSDVersion"]);
-									CimHelper.AddDataValue(theOSData, "ServicePackMajor", item6["ServicePackMajorVersion"]);
-									CimHelper.AddDataValue(theOSData, "ServicePackMinor", item6["ServicePackMinorVersion"]);
-									CimHelper.AddDataValue(theOSData, "SerialNumber", item6["SerialNumber"]);
-									CimHelper.AddDataValue(theOSData, "Version", item6["Version"]);
-									CimHelper.AddDataValue(theOSData, "OSType", item6["OSType"]);
-									CimHelper.AddDataValue(theOSData, "OSArchitecture", item6["OSArchitecture"]);
-									CimHelper.AddDataValue(theOSData, "OperatingSystemSKU", item6["OperatingSystemSKU"]);
-									CimHelper.AddDataValue(theOSData, "OSProductSuite", item6["OSProductSuite"]);
-									CimHelper.AddDataValue(theOSData, "OtherTypeDescription", item6["OtherTypeDescription"]);
-									CimHelper.AddDataValue(theOSData, "SuiteMask", item6["SuiteMask"]);
+									string osName = FormateOSName(os["Caption"]);
+									CimHelper.AddDataValue(theOSData, "ReportedOS", osName);
+									CimHelper.AddDataValue(theOSData, "CSDVersion", os["CSDVersion"]);
+									CimHelper.AddDataValue(theOSData, "ServicePackMajor", os["ServicePackMajorVersion"]);
+									CimHelper.AddDataValue(theOSData, "ServicePackMinor", os["ServicePackMinorVersion"]);
+									CimHelper.AddDataValue(theOSData, "SerialNumber", os["SerialNumber"]);
+									CimHelper.AddDataValue(theOSData, "Version", os["Version"]);
+									CimHelper.AddDataValue(theOSData, "OSType", os["OSType"]);
+									CimHelper.AddDataValue(theOSData, "OSArchitecture", os["OSArchitecture"]);
+									CimHelper.AddDataValue(theOSData, "OperatingSystemSKU", os["OperatingSystemSKU"]);
+									CimHelper.AddDataValue(theOSData, "OSProductSuite", os["OSProductSuite"]);
+									CimHelper.AddDataValue(theOSData, "OtherTypeDescription", os["OtherTypeDescription"]);
+									CimHelper.AddDataValue(theOSData, "SuiteMask", os["SuiteMask"]);
 								}
 								catch (Exception ex3)
 								{
@@ -778,25 +775,25 @@ namespace com.branovik.agent.ncentralassettag
 					}
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_OperatingSystem))
 					{
-						ArrayList arrayList7 = queryResult[WMI_QUERIES.WQL_Win32_OperatingSystem];
-						if (arrayList7 != null)
+						ArrayList operatingSystems = queryResult[WMI_QUERIES.WQL_Win32_OperatingSystem];
+						if (operatingSystems != null)
 						{
 							num = 0;
-							foreach (Dictionary<string, string> item7 in arrayList7)
+							foreach (Dictionary<string, string> os in operatingSystems)
 							{
 								num++;
 								try
 								{
-									string value3 = FormateOSName(item7["Caption"]);
-									CimHelper.AddDataValue(theOSData, "ReportedOS", value3);
-									CimHelper.AddDataValue(theOSData, "CSDVersion", item7["CSDVersion"]);
-									CimHelper.AddDataValue(theOSData, "ServicePackMajor", item7["ServicePackMajorVersion"]);
-									CimHelper.AddDataValue(theOSData, "ServicePackMinor", item7["ServicePackMinorVersion"]);
-									CimHelper.AddDataValue(theOSData, "SerialNumber", item7["SerialNumber"]);
-									CimHelper.AddDataValue(theOSData, "Version", item7["Version"]);
-									CimHelper.AddDataValue(theOSData, "OSType", item7["OSType"]);
-									CimHelper.AddDataValue(theOSData, "OSProductSuite", item7["OSProductSuite"]);
-									CimHelper.AddDataValue(theOSData, "OtherTypeDescription", item7["OtherTypeDescription"]);
+									string osName = FormateOSName(os["Caption"]);
+									CimHelper.AddDataValue(theOSData, "ReportedOS", osName);
+									CimHelper.AddDataValue(theOSData, "CSDVersion", os["CSDVersion"]);
+									CimHelper.AddDataValue(theOSData, "ServicePackMajor", os["ServicePackMajorVersion"]);
+									CimHelper.AddDataValue(theOSData, "ServicePackMinor", os["ServicePackMinorVersion"]);
+									CimHelper.AddDataValue(theOSData, "SerialNumber", os["SerialNumber"]);
+									CimHelper.AddDataValue(theOSData, "Version", os["Version"]);
+									CimHelper.AddDataValue(theOSData, "OSType", os["OSType"]);
+									CimHelper.AddDataValue(theOSData, "OSProductSuite", os["OSProductSuite"]);
+									CimHelper.AddDataValue(theOSData, "OtherTypeDescription", os["OtherTypeDescription"]);
 								}
 								catch (Exception ex4)
 								{
@@ -807,28 +804,28 @@ namespace com.branovik.agent.ncentralassettag
 					}
 					// Batteries are collected from both Win32_Battery and Win32_PortableBattery
 					// into one table. Rows with no DeviceID or Name are dropped.
-					List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
+					List<Dictionary<string, string>> batteries = new List<Dictionary<string, string>>();
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_Battery))
 					{
-						ArrayList arrayList8 = queryResult[WMI_QUERIES.WQL_Win32_Battery];
-						if (arrayList8 != null)
+						ArrayList batteryRows = queryResult[WMI_QUERIES.WQL_Win32_Battery];
+						if (batteryRows != null)
 						{
-							foreach (Dictionary<string, string> item8 in arrayList8)
+							foreach (Dictionary<string, string> batteryRow in batteryRows)
 							{
 								try
 								{
-									if (string.IsNullOrEmpty(item8["DeviceID"]) || string.IsNullOrEmpty(item8["Name"]))
+									if (string.IsNullOrEmpty(batteryRow["DeviceID"]) || string.IsNullOrEmpty(batteryRow["Name"]))
 									{
 										continue;
 									}
-									Dictionary<string, string> dictionary = new Dictionary<string, string>();
-									CimHelper.AddDataValue(dictionary, "BatteryDeviceID", item8["DeviceID"]);
-									CimHelper.AddDataValue(dictionary, "BatteryName", item8["Name"]);
-									CimHelper.AddDataValue(dictionary, "Description", item8["Description"]);
-									CimHelper.AddDataValue(dictionary, "Chemistry", item8["Chemistry"]);
-									CimHelper.AddDataValue(dictionary, "DesignVoltage", item8["DesignVoltage"]);
-									CimHelper.AddDataValue(dictionary, "DesignCapacity", item8["DesignCapacity"]);
-									list.Add(dictionary);
+									Dictionary<string, string> battery = new Dictionary<string, string>();
+									CimHelper.AddDataValue(battery, "BatteryDeviceID", batteryRow["DeviceID"]);
+									CimHelper.AddDataValue(battery, "BatteryName", batteryRow["Name"]);
+									CimHelper.AddDataValue(battery, "Description", batteryRow["Description"]);
+									CimHelper.AddDataValue(battery, "Chemistry", batteryRow["Chemistry"]);
+									CimHelper.AddDataValue(battery, "DesignVoltage", batteryRow["DesignVoltage"]);
+									CimHelper.AddDataValue(battery, "DesignCapacity", batteryRow["DesignCapacity"]);
+									batteries.Add(battery);
 								}
 								catch (Exception ex5)
 								{
@@ -839,15 +836,15 @@ namespace com.branovik.agent.ncentralassettag
 					}
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_PortableBattery))
 					{
-						ArrayList arrayList9 = queryResult[WMI_QUERIES.WQL_Win32_PortableBattery];
-						if (arrayList9 != null)
+						ArrayList portableBatteries = queryResult[WMI_QUERIES.WQL_Win32_PortableBattery];
+						if (portableBatteries != null)
 						{
-							foreach (Dictionary<string, string> item9 in arrayList9)
+							foreach (Dictionary<string, string> portableBattery in portableBatteries)
 							{
-								Dictionary<string, string> dictionary2 = null;
+								Dictionary<string, string> battery = null;
 								try
 								{
-									if (string.IsNullOrEmpty(item9["DeviceID"]) || string.IsNullOrEmpty(item9["Name"]))
+									if (string.IsNullOrEmpty(portableBattery["DeviceID"]) || string.IsNullOrEmpty(portableBattery["Name"]))
 									{
 										continue;
 									}
@@ -855,32 +852,32 @@ namespace com.branovik.agent.ncentralassettag
 									// already collected is merged into that record. Only Location,
 									// Manufacturer and date are added to it. Otherwise a new
 									// record is created.
-									foreach (Dictionary<string, string> item10 in list)
+									foreach (Dictionary<string, string> collected in batteries)
 									{
-										string value = CimHelper.FindDataValue(item10, "BatteryDeviceID");
+										string deviceId = CimHelper.FindDataValue(collected, "BatteryDeviceID");
 										// FindDataValue can return null when a record has no
 										// BatteryDeviceID. Calling CompareTo on it then throws,
 										// and the row is logged and skipped.
-										if (value.CompareTo(item9["DeviceID"]) == 0)
+										if (deviceId.CompareTo(portableBattery["DeviceID"]) == 0)
 										{
-											dictionary2 = item10;
+											battery = collected;
 											break;
 										}
 									}
-									if (dictionary2 == null)
+									if (battery == null)
 									{
-										dictionary2 = new Dictionary<string, string>();
-										CimHelper.AddDataValue(dictionary2, "BatteryDeviceID", item9["DeviceID"]);
-										CimHelper.AddDataValue(dictionary2, "BatteryName", item9["Name"]);
-										CimHelper.AddDataValue(dictionary2, "Description", item9["Description"]);
-										CimHelper.AddDataValue(dictionary2, "Chemistry", item9["Chemistry"]);
-										CimHelper.AddDataValue(dictionary2, "DesignVoltage", item9["DesignVoltage"]);
-										CimHelper.AddDataValue(dictionary2, "DesignCapacity", item9["DesignCapacity"]);
-										list.Add(dictionary2);
+										battery = new Dictionary<string, string>();
+										CimHelper.AddDataValue(battery, "BatteryDeviceID", portableBattery["DeviceID"]);
+										CimHelper.AddDataValue(battery, "BatteryName", portableBattery["Name"]);
+										CimHelper.AddDataValue(battery, "Description", portableBattery["Description"]);
+										CimHelper.AddDataValue(battery, "Chemistry", portableBattery["Chemistry"]);
+										CimHelper.AddDataValue(battery, "DesignVoltage", portableBattery["DesignVoltage"]);
+										CimHelper.AddDataValue(battery, "DesignCapacity", portableBattery["DesignCapacity"]);
+										batteries.Add(battery);
 									}
-									CimHelper.AddDataValue(dictionary2, "Location", item9["Location"]);
-									CimHelper.AddDataValue(dictionary2, "Manufacturer", item9["Manufacturer"]);
-									CimHelper.AddDataValue(dictionary2, "ManufacturerDate", item9["ManufactureDate"]);
+									CimHelper.AddDataValue(battery, "Location", portableBattery["Location"]);
+									CimHelper.AddDataValue(battery, "Manufacturer", portableBattery["Manufacturer"]);
+									CimHelper.AddDataValue(battery, "ManufacturerDate", portableBattery["ManufactureDate"]);
 								}
 								catch (Exception ex6)
 								{
@@ -889,45 +886,45 @@ namespace com.branovik.agent.ncentralassettag
 							}
 						}
 					}
-					CimHelper.AddCimDataTable(tCims, "Battery", BatteryKeys.FIELDS, BatteryKeys.KEYS, list.ToArray(), false);
+					CimHelper.AddCimDataTable(tCims, "Battery", BatteryKeys.FIELDS, BatteryKeys.KEYS, batteries.ToArray(), false);
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_NetworkAdapter))
 					{
-						ArrayList arrayList10 = queryResult[WMI_QUERIES.WQL_Win32_NetworkAdapter];
-						if (arrayList10 == null)
+						ArrayList netAdapters = queryResult[WMI_QUERIES.WQL_Win32_NetworkAdapter];
+						if (netAdapters == null)
 						{
 							return false;
 						}
 						alNetAdapters.Clear();
 						num = 0;
-						foreach (Dictionary<string, string> item11 in arrayList10)
+						foreach (Dictionary<string, string> netAdapter in netAdapters)
 						{
 							num++;
 							try
 							{
 								// Adapters with no description or MAC are left out. An empty
 								// adapter list later triggers the local network fallback.
-								if (!string.IsNullOrEmpty(item11["Description"]) && !string.IsNullOrEmpty(item11["MACAddress"]))
+								if (!string.IsNullOrEmpty(netAdapter["Description"]) && !string.IsNullOrEmpty(netAdapter["MACAddress"]))
 								{
-									Dictionary<string, string> dictionary3 = new Dictionary<string, string>();
-									CimHelper.AddDataValue(dictionary3, "AdapterID", item11["DeviceID"]);
-									CimHelper.AddDataValue(dictionary3, "MACAddress", item11["MACAddress"]);
-									CimHelper.AddDataValue(dictionary3, "Description", item11["Description"]);
+									Dictionary<string, string> adapter = new Dictionary<string, string>();
+									CimHelper.AddDataValue(adapter, "AdapterID", netAdapter["DeviceID"]);
+									CimHelper.AddDataValue(adapter, "MACAddress", netAdapter["MACAddress"]);
+									CimHelper.AddDataValue(adapter, "Description", netAdapter["Description"]);
 									try
 									{
-										if (!string.IsNullOrEmpty(item11["Manufacturer"]))
+										if (!string.IsNullOrEmpty(netAdapter["Manufacturer"]))
 										{
-											CimHelper.AddDataValue(dictionary3, "Manufacturer", item11["Manufacturer"]);
+											CimHelper.AddDataValue(adapter, "Manufacturer", netAdapter["Manufacturer"]);
 										}
-										if (!string.IsNullOrEmpty(item11["PNPDeviceID"]))
+										if (!string.IsNullOrEmpty(netAdapter["PNPDeviceID"]))
 										{
-											CimHelper.AddDataValue(dictionary3, "PNPDeviceID", item11["PNPDeviceID"]);
+											CimHelper.AddDataValue(adapter, "PNPDeviceID", netAdapter["PNPDeviceID"]);
 										}
 									}
 									catch (Exception ex7)
 									{
 										Logger.ErrorFormat("PrepareData: WMI_QUERIES.WQL_Win32_NetworkAdapter record({0}), Exception {1} PNPDeviceID", num, ex7.ToString());
 									}
-									alNetAdapters.Add(dictionary3);
+									alNetAdapters.Add(adapter);
 								}
 							}
 							catch (Exception ex8)
@@ -938,50 +935,49 @@ namespace com.branovik.agent.ncentralassettag
 					}
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration))
 					{
-						ArrayList arrayList11 = queryResult[WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration];
-						if (arrayList11 == null)
+						ArrayList configurations = queryResult[WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration];
+						if (configurations == null)
 						{
 							return false;
 						}
 						alNACs.Clear();
 						num = 0;
-						foreach (Dictionary<string, string> item12 in arrayList11)
+						foreach (Dictionary<string, string> configuration in configurations)
 						{
 							num++;
 							try
 							{
-								if (string.IsNullOrEmpty(item12["MACAddress"]) || string.IsNullOrEmpty(item12["Description"]))
+								if (string.IsNullOrEmpty(configuration["MACAddress"]) || string.IsNullOrEmpty(configuration["Description"]))
 								{
 									continue;
 								}
-								Dictionary<string, string> dictionary4 = new Dictionary<string, string>();
-								if (!string.IsNullOrEmpty(item12["IPAddress"]))
+								Dictionary<string, string> nac = new Dictionary<string, string>();
+								if (!string.IsNullOrEmpty(configuration["IPAddress"]))
 								{
-									new ArrayList();
 									// Only IPv4 entries are kept, and each address gets a record
 									// of its own.
-									string[] array = FilterIPv6(item12["IPAddress"] ?? "").Split(',');
-									foreach (string text2 in array)
+									string[] ipAddresses = FilterIPv6(configuration["IPAddress"] ?? "").Split(',');
+									foreach (string ipAddress in ipAddresses)
 									{
-										dictionary4 = new Dictionary<string, string>();
-										CimHelper.AddDataValue(dictionary4, "Description", item12["Description"]);
-										CimHelper.AddDataValue(dictionary4, "IPAddresses", text2.Trim());
+										nac = new Dictionary<string, string>();
+										CimHelper.AddDataValue(nac, "Description", configuration["Description"]);
+										CimHelper.AddDataValue(nac, "IPAddresses", ipAddress.Trim());
 										// A reverse DNS lookup is made for every address, so slow
 										// DNS directly slows the scan.
-										string text3 = ResolveIPs(text2);
-										if (!string.IsNullOrEmpty(text3))
+										string hostName = ResolveIPs(ipAddress);
+										if (!string.IsNullOrEmpty(hostName))
 										{
-											CimHelper.AddDataValue(dictionary4, "HostName", text3);
+											CimHelper.AddDataValue(nac, "HostName", hostName);
 										}
-										CimHelper.AddDataValue(dictionary4, "MACAddress", item12["MACAddress"]);
-										alNACs.Add(dictionary4);
+										CimHelper.AddDataValue(nac, "MACAddress", configuration["MACAddress"]);
+										alNACs.Add(nac);
 									}
 								}
 								else
 								{
-									CimHelper.AddDataValue(dictionary4, "Description", item12["Description"]);
-									CimHelper.AddDataValue(dictionary4, "MACAddress", item12["MACAddress"]);
-									alNACs.Add(dictionary4);
+									CimHelper.AddDataValue(nac, "Description", configuration["Description"]);
+									CimHelper.AddDataValue(nac, "MACAddress", configuration["MACAddress"]);
+									alNACs.Add(nac);
 								}
 							}
 							catch (Exception ex9)
@@ -992,92 +988,91 @@ namespace com.branovik.agent.ncentralassettag
 					}
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_Processor))
 					{
-						ArrayList arrayList12 = queryResult[WMI_QUERIES.WQL_Win32_Processor];
-						if (arrayList12 != null)
+						ArrayList processorRows = queryResult[WMI_QUERIES.WQL_Win32_Processor];
+						if (processorRows != null)
 						{
-							List<Dictionary<string, string>> list2 = new List<Dictionary<string, string>>();
+							List<Dictionary<string, string>> processors = new List<Dictionary<string, string>>();
 							num = 0;
-							foreach (Dictionary<string, string> item13 in arrayList12)
+							foreach (Dictionary<string, string> processorRow in processorRows)
 							{
 								num++;
 								try
 								{
-									Dictionary<string, string> dictionary5 = new Dictionary<string, string>();
-									string text4 = null;
+									Dictionary<string, string> processor = new Dictionary<string, string>();
+									string processorId = null;
 									// The socket name is appended so that processors sharing a
 									// ProcessorId stay distinct. For example, "BFEBFBFF000906EA"
 									// and "CPU0" give "BFEBFBFF000906EA-CPU0".
-									text4 = (string.IsNullOrEmpty(item13["SocketDesignation"]) ? item13["ProcessorId"] : (item13["ProcessorId"] + "-" + item13["SocketDesignation"]));
-									CimHelper.AddDataValue(dictionary5, "CPUID", item13["DeviceID"]);
+									processorId = (string.IsNullOrEmpty(processorRow["SocketDesignation"]) ? processorRow["ProcessorId"] : (processorRow["ProcessorId"] + "-" + processorRow["SocketDesignation"]));
+									CimHelper.AddDataValue(processor, "CPUID", processorRow["DeviceID"]);
 									// The clock speed is rounded to the nearest 10, for example
 									// 2594 becomes 2590. int.Parse throws on null or empty input,
 									// and then the processor row is skipped.
-									CimHelper.AddDataValue(dictionary5, "MaxClockSpeed", RoundNumber(item13["MaxClockSpeed"], 10));
-									CimHelper.AddDataValue(dictionary5, "Description", string.IsNullOrEmpty(item13["Description"]) ? "Other" : item13["Description"]);
-									CimHelper.AddDataValue(dictionary5, "Name", item13["Name"]);
-									CimHelper.AddDataValue(dictionary5, "ProcessorID", text4);
-									CimHelper.AddDataValue(dictionary5, "ProcessorType", item13["ProcessorType"]);
-									CimHelper.AddDataValue(dictionary5, "Architecture", item13["Architecture"]);
-									list2.Add(dictionary5);
+									CimHelper.AddDataValue(processor, "MaxClockSpeed", RoundNumber(processorRow["MaxClockSpeed"], 10));
+									CimHelper.AddDataValue(processor, "Description", string.IsNullOrEmpty(processorRow["Description"]) ? "Other" : processorRow["Description"]);
+									CimHelper.AddDataValue(processor, "Name", processorRow["Name"]);
+									CimHelper.AddDataValue(processor, "ProcessorID", processorId);
+									CimHelper.AddDataValue(processor, "ProcessorType", processorRow["ProcessorType"]);
+									CimHelper.AddDataValue(processor, "Architecture", processorRow["Architecture"]);
+									processors.Add(processor);
 								}
 								catch (Exception ex10)
 								{
 									Logger.ErrorFormat("PopulateAsset: Win32_Processor Error: " + ex10.ToString());
 								}
 							}
-							CimHelper.AddCimDataTable(tCims, "Processor", ProcessorKeys.FIELDS, ProcessorKeys.KEYS, list2.ToArray(), false);
+							CimHelper.AddCimDataTable(tCims, "Processor", ProcessorKeys.FIELDS, ProcessorKeys.KEYS, processors.ToArray(), false);
 						}
 					}
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_LogicalDisk))
 					{
-						ArrayList arrayList13 = queryResult[WMI_QUERIES.WQL_Win32_LogicalDisk];
-						if (arrayList13 != null)
+						ArrayList logicalDisks = queryResult[WMI_QUERIES.WQL_Win32_LogicalDisk];
+						if (logicalDisks != null)
 						{
 							num = 0;
-							List<Dictionary<string, string>> list3 = new List<Dictionary<string, string>>();
-							foreach (Dictionary<string, string> item14 in arrayList13)
+							List<Dictionary<string, string>> logicalDevices = new List<Dictionary<string, string>>();
+							foreach (Dictionary<string, string> logicalDisk in logicalDisks)
 							{
 								num++;
 								try
 								{
-									Dictionary<string, string> dictionary6 = new Dictionary<string, string>();
-									CimHelper.AddDataValue(dictionary6, "VolumeName", item14["DeviceID"]);
+									Dictionary<string, string> logicalDevice = new Dictionary<string, string>();
+									CimHelper.AddDataValue(logicalDevice, "VolumeName", logicalDisk["DeviceID"]);
 									// A missing Size is reported as "0", for example on empty
 									// removable drives.
-									CimHelper.AddDataValue(dictionary6, "MaxCapacity", string.IsNullOrEmpty(item14["Size"]) ? "0" : item14["Size"]);
-									CimHelper.AddDataValue(dictionary6, "ProviderName", item14["ProviderName"]);
-									CimHelper.AddDataValue(dictionary6, "DriveType", item14["DriveType"]);
-									CimHelper.AddDataValue(dictionary6, "UniqueID", GetVolumeInformation.GetHardDriveName(item14["DeviceID"], item14["DriveType"], Logger));
-									list3.Add(dictionary6);
+									CimHelper.AddDataValue(logicalDevice, "MaxCapacity", string.IsNullOrEmpty(logicalDisk["Size"]) ? "0" : logicalDisk["Size"]);
+									CimHelper.AddDataValue(logicalDevice, "ProviderName", logicalDisk["ProviderName"]);
+									CimHelper.AddDataValue(logicalDevice, "DriveType", logicalDisk["DriveType"]);
+									CimHelper.AddDataValue(logicalDevice, "UniqueID", GetVolumeInformation.GetHardDriveName(logicalDisk["DeviceID"], logicalDisk["DriveType"], Logger));
+									logicalDevices.Add(logicalDevice);
 								}
 								catch (Exception ex11)
 								{
 									Logger.DebugFormat("PopulateAsset: Win32_LogicalDevice Error: " + ex11.ToString());
 								}
 							}
-							CimHelper.AddCimDataTable(tCims, "LogicalDevice", LogicalDeviceKeys.FIELDS, LogicalDeviceKeys.KEYS, list3.ToArray(), false);
+							CimHelper.AddCimDataTable(tCims, "LogicalDevice", LogicalDeviceKeys.FIELDS, LogicalDeviceKeys.KEYS, logicalDevices.ToArray(), false);
 						}
 					}
 					// Physical disks and CD-ROM drives share one MediaAccessDevice table.
-					List<Dictionary<string, string>> list4 = new List<Dictionary<string, string>>();
+					List<Dictionary<string, string>> mediaAccessDevices = new List<Dictionary<string, string>>();
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_DiskDrive))
 					{
-						ArrayList arrayList14 = queryResult[WMI_QUERIES.WQL_Win32_DiskDrive];
-						if (arrayList14 != null)
+						ArrayList diskDrives = queryResult[WMI_QUERIES.WQL_Win32_DiskDrive];
+						if (diskDrives != null)
 						{
 							num = 0;
-							new ArrayList();
-							foreach (Dictionary<string, string> item15 in arrayList14)
+							foreach (Dictionary<string, string> diskDrive in diskDrives)
 							{
 								num++;
 								try
 								{
-									Dictionary<string, string> dictionary7 = new Dictionary<string, string>();
-									CimHelper.AddDataValue(dictionary7, "UniqueID", item15["DeviceID"]);
-									CimHelper.AddDataValue(dictionary7, "Capabilities", item15["Capabilities"]);
-									CimHelper.AddDataValue(dictionary7, "Capacity", string.IsNullOrEmpty(item15["Size"]) ? "0" : item15["Size"]);
-									CimHelper.AddDataValue(dictionary7, "MediaType", item15["MediaType"]);
-									list4.Add(dictionary7);
+									Dictionary<string, string> mediaAccessDevice = new Dictionary<string, string>();
+									CimHelper.AddDataValue(mediaAccessDevice, "UniqueID", diskDrive["DeviceID"]);
+									CimHelper.AddDataValue(mediaAccessDevice, "Capabilities", diskDrive["Capabilities"]);
+									CimHelper.AddDataValue(mediaAccessDevice, "Capacity", string.IsNullOrEmpty(diskDrive["Size"]) ? "0" : diskDrive["Size"]);
+									CimHelper.AddDataValue(mediaAccessDevice, "MediaType", diskDrive["MediaType"]);
+									mediaAccessDevices.Add(mediaAccessDevice);
 								}
 								catch (Exception ex12)
 								{
@@ -1088,21 +1083,21 @@ namespace com.branovik.agent.ncentralassettag
 					}
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_CDROMDrive))
 					{
-						ArrayList arrayList15 = queryResult[WMI_QUERIES.WQL_Win32_CDROMDrive];
-						if (arrayList15 != null)
+						ArrayList cdromDrives = queryResult[WMI_QUERIES.WQL_Win32_CDROMDrive];
+						if (cdromDrives != null)
 						{
 							num = 0;
-							foreach (Dictionary<string, string> item16 in arrayList15)
+							foreach (Dictionary<string, string> cdromDrive in cdromDrives)
 							{
 								num++;
 								try
 								{
-									Dictionary<string, string> dictionary8 = new Dictionary<string, string>();
-									CimHelper.AddDataValue(dictionary8, "UniqueID", item16["DeviceID"]);
-									CimHelper.AddDataValue(dictionary8, "Capabilities", item16["Capabilities"]);
-									CimHelper.AddDataValue(dictionary8, "Capacity", string.IsNullOrEmpty(item16["Size"]) ? "0" : item16["Size"]);
-									CimHelper.AddDataValue(dictionary8, "MediaType", item16["MediaType"]);
-									list4.Add(dictionary8);
+									Dictionary<string, string> mediaAccessDevice = new Dictionary<string, string>();
+									CimHelper.AddDataValue(mediaAccessDevice, "UniqueID", cdromDrive["DeviceID"]);
+									CimHelper.AddDataValue(mediaAccessDevice, "Capabilities", cdromDrive["Capabilities"]);
+									CimHelper.AddDataValue(mediaAccessDevice, "Capacity", string.IsNullOrEmpty(cdromDrive["Size"]) ? "0" : cdromDrive["Size"]);
+									CimHelper.AddDataValue(mediaAccessDevice, "MediaType", cdromDrive["MediaType"]);
+									mediaAccessDevices.Add(mediaAccessDevice);
 								}
 								catch (Exception ex13)
 								{
@@ -1111,15 +1106,15 @@ namespace com.branovik.agent.ncentralassettag
 							}
 						}
 					}
-					CimHelper.AddCimDataTable(tCims, "MediaAccessDevice", MediaAccessDeviceKeys.FIELDS, MediaAccessDeviceKeys.KEYS, list4.ToArray(), false);
+					CimHelper.AddCimDataTable(tCims, "MediaAccessDevice", MediaAccessDeviceKeys.FIELDS, MediaAccessDeviceKeys.KEYS, mediaAccessDevices.ToArray(), false);
 					if (queryResult.ContainsKey(WMI_QUERIES.WQL_Win32_VideoController))
 					{
-						ArrayList arrayList16 = queryResult[WMI_QUERIES.WQL_Win32_VideoController];
-						if (arrayList16 != null)
+						ArrayList videoControllerRows = queryResult[WMI_QUERIES.WQL_Win32_VideoController];
+						if (videoControllerRows != null)
 						{
-							List<Dictionary<string, string>> list5 = new List<Dictionary<string, string>>();
+							List<Dictionary<string, string>> videoControllers = new List<Dictionary<string, string>>();
 							num = 0;
-							foreach (Dictionary<string, string> item17 in arrayList16)
+							foreach (Dictionary<string, string> videoControllerRow in videoControllerRows)
 							{
 								num++;
 								try
@@ -1127,14 +1122,14 @@ namespace com.branovik.agent.ncentralassettag
 									// Rows from this named mirror driver are left out of the video
 									// table. A null Name throws, and the row is logged and
 									// skipped.
-									if (!item17["Name"].Equals("DesktopAuthority Mirror Driver"))
+									if (!videoControllerRow["Name"].Equals("DesktopAuthority Mirror Driver"))
 									{
-										Dictionary<string, string> dictionary9 = new Dictionary<string, string>();
-										CimHelper.AddDataValue(dictionary9, "VideoControllerID", item17["DeviceID"]);
-										CimHelper.AddDataValue(dictionary9, "AdapterRAM", string.IsNullOrEmpty(item17["AdapterRAM"]) ? "0" : item17["AdapterRAM"]);
-										CimHelper.AddDataValue(dictionary9, "Name", item17["Name"]);
-										CimHelper.AddDataValue(dictionary9, "Description", item17["Description"]);
-										list5.Add(dictionary9);
+										Dictionary<string, string> videoController = new Dictionary<string, string>();
+										CimHelper.AddDataValue(videoController, "VideoControllerID", videoControllerRow["DeviceID"]);
+										CimHelper.AddDataValue(videoController, "AdapterRAM", string.IsNullOrEmpty(videoControllerRow["AdapterRAM"]) ? "0" : videoControllerRow["AdapterRAM"]);
+										CimHelper.AddDataValue(videoController, "Name", videoControllerRow["Name"]);
+										CimHelper.AddDataValue(videoController, "Description", videoControllerRow["Description"]);
+										videoControllers.Add(videoController);
 									}
 								}
 								catch (Exception ex14)
@@ -1142,29 +1137,29 @@ namespace com.branovik.agent.ncentralassettag
 									Logger.ErrorFormat("PopulateAsset: T_VideoController Error: " + ex14.ToString());
 								}
 							}
-							CimHelper.AddCimDataTable(tCims, "VideoController", VideoControllerKeys.FIELDS, VideoControllerKeys.KEYS, list5.ToArray(), false);
+							CimHelper.AddCimDataTable(tCims, "VideoController", VideoControllerKeys.FIELDS, VideoControllerKeys.KEYS, videoControllers.ToArray(), false);
 						}
 					}
 				}
 				// The ComputerSystem and OS tables are always added, even when queryResult was
 				// null.
 				CimHelper.AddCimDataTable(tCims, "ComputerSystem", ComputerSystemKeys.FIELDS, ComputerSystemKeys.KEYS, theComputerSystemData);
-				string text5 = CimHelper.FindDataValue(theOSData, "ReportedOS");
+				string reportedOS = CimHelper.FindDataValue(theOSData, "ReportedOS");
 				// If neither OS query produced a caption, a basic OS name and version are filled
 				// in from Environment.
-				if (text5 == null)
+				if (reportedOS == null)
 				{
 					ExecuteOSDiscoveryLocal(theOSData);
 				}
 				CimHelper.AddCimDataTable(tCims, "OperatingSystem", OperatingSystemKeys.FIELDS, OperatingSystemKeys.KEYS, theOSData);
-				string text6 = null;
+				string firstAdapterMac = null;
 				if (alNetAdapters.Count > 0)
 				{
-					text6 = CimHelper.FindDataValue(alNetAdapters[0], "MACAddress");
+					firstAdapterMac = CimHelper.FindDataValue(alNetAdapters[0], "MACAddress");
 				}
 				// The local interfaces are added to the existing WMI lists only when no adapter
 				// with a MAC came from WMI. Any WMI NAC records are kept next to them.
-				if (text6 == null)
+				if (firstAdapterMac == null)
 				{
 					ExecuteNetworkDiscoveryLocal(alNACs, alNetAdapters);
 				}
