@@ -1183,56 +1183,56 @@ namespace com.branovik.agent.ncentralassettag
 				Logger.DebugFormat("NALocalAssetScanner DoSelfDiscoveryScan started");
 			}
 			List<T_CimData> list = new List<T_CimData>();
-			bool flag = false;
-			bool flag2 = false;
-			Dictionary<WMI_QUERIES, ArrayList> dictionary = new Dictionary<WMI_QUERIES, ArrayList>();
+			bool wmiDiscoveryOK = false;
+			bool queryOK = false;
+			Dictionary<WMI_QUERIES, ArrayList> queryResults = new Dictionary<WMI_QUERIES, ArrayList>();
 			try
 			{
-					WMI_QUERIES wMI_QUERIES = WMI_QUERIES.WQL_Win32_NetworkAdapter;
-					Logger.DebugFormat("Next Query: " + wMI_QUERIES);
+					WMI_QUERIES query = WMI_QUERIES.WQL_Win32_NetworkAdapter;
+					Logger.DebugFormat("Next Query: " + query);
 					// Runs the queries in the order given by GetNextQueryByName. Only successful
 					// queries are stored, so PopulateAsset checks ContainsKey before each lookup.
 					do
 					{
 					ArrayList queryResult;
-					flag2 = ExecuteQuery(wMI_QUERIES, out queryResult);
-						Logger.DebugFormat("queryOK: " + flag2);
+					queryOK = ExecuteQuery(query, out queryResult);
+						Logger.DebugFormat("queryOK: " + queryOK);
 						if (queryResult != null)
 						{
 							Logger.DebugFormat("queryResult Count: " + queryResult.Count);
 						}
-						if (flag2)
+						if (queryOK)
 						{
 							// Dictionary.Add would throw on a duplicate key. The chain never
 							// visits a query twice, so each key is added at most once.
-							dictionary.Add(wMI_QUERIES, queryResult);
-							flag = true;
+							queryResults.Add(query, queryResult);
+							wmiDiscoveryOK = true;
 						}
-						wMI_QUERIES = GetNextQueryByName(wMI_QUERIES, flag2);
-					Logger.DebugFormat("Next Query: " + wMI_QUERIES);
+						query = GetNextQueryByName(query, queryOK);
+					Logger.DebugFormat("Next Query: " + query);
 					}
-				while (wMI_QUERIES != WMI_QUERIES.WQL_END);
-				// Any single successful query sets flag. The fallback below then runs when no
+				while (query != WMI_QUERIES.WQL_END);
+				// Any single successful query sets wmiDiscoveryOK. The fallback below then runs when no
 				// query succeeded at all, PopulateAsset failed or an exception escaped.
-				if (flag)
+				if (wmiDiscoveryOK)
 				{
-					flag = PopulateAsset(list, dictionary);
+					wmiDiscoveryOK = PopulateAsset(list, queryResults);
 				}
 			}
 			catch (Exception ex)
 			{
 				Logger.ErrorFormat("DoSelfRegistrationScan Error: " + ex.ToString());
-				flag = false;
+				wmiDiscoveryOK = false;
 			}
 			// This fallback throws away anything already collected and rebuilds the list with only
 			// the locally read OS and network tables.
-			if (!flag)
+			if (!wmiDiscoveryOK)
 			{
 				Logger.DebugFormat("DoSelfDiscoveryScan. WMI discovery failed try to get alternative discovery");
-				Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
-				ExecuteOSDiscoveryLocal(dictionary2);
+				Dictionary<string, string> theOSData = new Dictionary<string, string>();
+				ExecuteOSDiscoveryLocal(theOSData);
 				list = new List<T_CimData>();
-				CimHelper.AddCimDataTable(list, "OperatingSystem", OperatingSystemKeys.FIELDS, OperatingSystemKeys.KEYS, dictionary2);
+				CimHelper.AddCimDataTable(list, "OperatingSystem", OperatingSystemKeys.FIELDS, OperatingSystemKeys.KEYS, theOSData);
 				List<Dictionary<string, string>> alNACs = new List<Dictionary<string, string>>();
 				List<Dictionary<string, string>> alNetAdapters = new List<Dictionary<string, string>>();
 				if (ExecuteNetworkDiscoveryLocal(alNACs, alNetAdapters))
@@ -1243,12 +1243,12 @@ namespace com.branovik.agent.ncentralassettag
 			}
 			// The agent_attributes table is always added, whether the WMI path or the fallback
 			// path was used.
-			List<Dictionary<string, string>> list2 = new List<Dictionary<string, string>>();
-			Dictionary<string, string> dictionary3 = new Dictionary<string, string>();
-			CimHelper.AddDataValue(dictionary3, "name", "XmppHeartbeat");
-			CimHelper.AddDataValue(dictionary3, "value", true.ToString().ToLower());
-			list2.Add(dictionary3);
-			CimHelper.AddCimDataTable(list, "agent_attributes", AgentAttributesKeys.FIELDS, AgentAttributesKeys.KEYS, list2.ToArray(), false);
+			List<Dictionary<string, string>> agentAttributes = new List<Dictionary<string, string>>();
+			Dictionary<string, string> heartbeat = new Dictionary<string, string>();
+			CimHelper.AddDataValue(heartbeat, "name", "XmppHeartbeat");
+			CimHelper.AddDataValue(heartbeat, "value", true.ToString().ToLower());
+			agentAttributes.Add(heartbeat);
+			CimHelper.AddCimDataTable(list, "agent_attributes", AgentAttributesKeys.FIELDS, AgentAttributesKeys.KEYS, agentAttributes.ToArray(), false);
 			Logger.DebugFormat("DoSelfDiscoveryScan end");
 			if (tKeyValuePairs != null)
 			{
@@ -1299,30 +1299,28 @@ namespace com.branovik.agent.ncentralassettag
 			Logger.DebugFormat("RemoteExecutionWrapper.ExecuteNetworkDiscoveryLocal started");
 			try
 			{
-				Dictionary<string, string> dictionary = new Dictionary<string, string>();
-				Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
+				Dictionary<string, string> nac = new Dictionary<string, string>();
+				Dictionary<string, string> adapter = new Dictionary<string, string>();
 				NetworkInterface[] allNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-				NetworkInterface[] array = allNetworkInterfaces;
-				foreach (NetworkInterface networkInterface in array)
+				foreach (NetworkInterface networkInterface in allNetworkInterfaces)
 				{
 					if (networkInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback && networkInterface.NetworkInterfaceType != NetworkInterfaceType.Tunnel && networkInterface.NetworkInterfaceType != NetworkInterfaceType.Unknown)
 					{
-						dictionary = new Dictionary<string, string>();
-						dictionary2 = new Dictionary<string, string>();
+						nac = new Dictionary<string, string>();
+						adapter = new Dictionary<string, string>();
 						// The braces are removed from the interface GUID so that it matches the
 						// WMI-style adapter ID.
-						CimHelper.AddDataValue(dictionary2, "AdapterID", Regex.Replace(networkInterface.Id, "[\\{\\}]", ""));
-						CimHelper.AddDataValue(dictionary, "AdapterType", "");
-						networkInterface.GetIPProperties();
+						CimHelper.AddDataValue(adapter, "AdapterID", Regex.Replace(networkInterface.Id, "[\\{\\}]", ""));
+						CimHelper.AddDataValue(nac, "AdapterType", "");
 						PhysicalAddress physicalAddress = networkInterface.GetPhysicalAddress();
 						byte[] addressBytes = physicalAddress.GetAddressBytes();
 						// The MAC is formatted as colon-separated hex pairs, for example
 						// 00:1A:2B:3C:4D:5E. An empty address gives an empty string.
-						string value = string.Join(":", System.Linq.Enumerable.Select(addressBytes, (byte x) => x.ToString("X2")));
-						CimHelper.AddDataValue(dictionary, "MACAddress", value);
-						CimHelper.AddDataValue(dictionary2, "MACAddress", value);
-						CimHelper.AddDataValue(dictionary, "Description", networkInterface.Description);
-						CimHelper.AddDataValue(dictionary2, "Description", networkInterface.Description);
+						string macAddress = string.Join(":", addressBytes.Select(x => x.ToString("X2")));
+						CimHelper.AddDataValue(nac, "MACAddress", macAddress);
+						CimHelper.AddDataValue(adapter, "MACAddress", macAddress);
+						CimHelper.AddDataValue(nac, "Description", networkInterface.Description);
+						CimHelper.AddDataValue(adapter, "Description", networkInterface.Description);
 
 						IPInterfaceProperties properties = networkInterface.GetIPProperties();
 
@@ -1330,19 +1328,19 @@ namespace com.branovik.agent.ncentralassettag
 						// Link-local, multicast and site-local IPv6 addresses are left out of the
 						// DNS, DHCP, IP and gateway lists.
 						string listDnsServer = string.Join(", ", dnsServer.Where(addr => !addr.IsIPv6LinkLocal && !addr.IsIPv6Multicast && !addr.IsIPv6SiteLocal));
-						CimHelper.AddDataValue(dictionary, "DNSServer", listDnsServer);
+						CimHelper.AddDataValue(nac, "DNSServer", listDnsServer);
 					
 						var dhcpServer = properties.DhcpServerAddresses;
 						string listDhcpServer = string.Join(", ", dhcpServer.Where(addr => !addr.IsIPv6LinkLocal && !addr.IsIPv6Multicast && !addr.IsIPv6SiteLocal));
-						CimHelper.AddDataValue(dictionary, "DHCPServer", listDhcpServer);
+						CimHelper.AddDataValue(nac, "DHCPServer", listDhcpServer);
 
 						string listIP = string.Join(", ", properties.UnicastAddresses.Where(addr => !addr.Address.IsIPv6LinkLocal && !addr.Address.IsIPv6Multicast && !addr.Address.IsIPv6SiteLocal).Select(x => x.Address));
-						CimHelper.AddDataValue(dictionary, "IPAddresses", listIP?.Trim());
+						CimHelper.AddDataValue(nac, "IPAddresses", listIP?.Trim());
 						string listGateway = string.Join(", ", properties.GatewayAddresses.Where(addr => !addr.Address.IsIPv6LinkLocal && !addr.Address.IsIPv6Multicast && !addr.Address.IsIPv6SiteLocal).Select(x => x.Address));
-						CimHelper.AddDataValue(dictionary, "Gateway", listGateway);
+						CimHelper.AddDataValue(nac, "Gateway", listGateway);
 
-						alNACs.Add(dictionary);
-						alNetAdapters.Add(dictionary2);
+						alNACs.Add(nac);
+						alNetAdapters.Add(adapter);
 					}
 				}
 				if (alNACs.Count > 0 || alNetAdapters.Count > 0)
